@@ -1,0 +1,3 @@
+namespace Money_Calendar.Models;
+
+public enum RecurrenceFrequency { Daily, Weekly, Monthly, Yearly }

@@ -1,0 +1,3 @@
+namespace Money_Calendar.Services;
+
+public enum AppTheme { System, Light, Dark }

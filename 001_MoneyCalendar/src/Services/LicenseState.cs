@@ -1,0 +1,3 @@
+namespace Money_Calendar.Services;
+
+public enum LicenseState { Free, Pro, Expired }

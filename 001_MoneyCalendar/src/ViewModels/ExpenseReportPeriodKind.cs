@@ -1,0 +1,3 @@
+namespace Money_Calendar.ViewModels;
+
+public enum ExpenseReportPeriodKind { Month, Quarter, Year, Custom }

@@ -1,0 +1,3 @@
+namespace Money_Calendar.ViewModels;
+
+public enum ReportType { Overview, ExpensesByCategory, IncomeByCategory, CashFlow, Forecast, Accounts }

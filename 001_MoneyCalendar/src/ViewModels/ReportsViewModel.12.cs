@@ -1,0 +1,265 @@
+using System.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using FluentIcons.Common;
+using Money_Calendar.Globalization;
+using Money_Calendar.Localization;
+using Money_Calendar.Models;
+using Money_Calendar.Repositories;
+using Money_Calendar.Services;
+using Money_Calendar.Views;
+using OxyPlot;
+using OxyPlot.Axes;
+using OxyPlot.Series;
+
+namespace Money_Calendar.ViewModels;
+
+public partial class ReportsViewModel : ObservableObject
+{
+ [ObservableProperty] private string forecastMessage = "";
+ [ObservableProperty] private bool forecastHasMessage;
+ [ObservableProperty] private bool forecastShowingAllEvents;
+ [ObservableProperty] private string forecastViewAllText = GetString("reports_forecast_view_all");
+    partial void OnSelectedAccountsPeriodKindChanged(AccountsReportPeriodKind value) => GenerateReport(RecomputeAccountsReport);
+    /// <summary>
+    /// Custom start and end dates only regenerate the report while the custom period kind is
+    /// selected. Edits in any other mode leave the report as it is.
+    /// </summary>
+    partial void OnAccountsCustomStartChanged(DateTime value) { if (SelectedAccountsPeriodKind == AccountsReportPeriodKind.Custom) GenerateReport(RecomputeAccountsReport); }
+    partial void OnAccountsCustomEndChanged(DateTime value) { if (SelectedAccountsPeriodKind == AccountsReportPeriodKind.Custom) GenerateReport(RecomputeAccountsReport); }
+    /// <summary>
+    /// The transaction filter only republishes the list from the data already computed. It does not
+    /// regenerate the report.
+    /// </summary>
+    partial void OnSelectedAccountsTransactionFilterChanged(AccountsTransactionFilterKind value) => PublishAccountTransactions();
+    partial void OnSelectedAccountReportRowChanged(AccountReportRow value) => RecomputeAccountDetails();
+    /// <summary>
+    /// The theme is applied in the Changing hook, so the new model is styled before the property
+    /// exposes it to the view.
+    /// </summary>
+    partial void OnAccountsBalanceModelChanging(PlotModel value) => ChartTheme.Apply(value);
+    partial void OnSelectedCashFlowPeriodKindChanged(CashFlowPeriodKind value) => GenerateReport(RecomputeCashFlow);
+    partial void OnSelectedCashFlowGroupingChanged(CashFlowGrouping value) => GenerateReport(RecomputeCashFlow);
+    partial void OnCashFlowCustomStartChanged(DateTime value) { if (SelectedCashFlowPeriodKind == CashFlowPeriodKind.Custom) GenerateReport(RecomputeCashFlow); }
+    partial void OnCashFlowCustomEndChanged(DateTime value) { if (SelectedCashFlowPeriodKind == CashFlowPeriodKind.Custom) GenerateReport(RecomputeCashFlow); }
+    partial void OnCashFlowComparePreviousChanged(bool value) => GenerateReport(RecomputeCashFlow);
+    partial void OnCashFlowCumulativeChanged(bool value) => GenerateReport(RecomputeCashFlow);
+    partial void OnSelectedCashFlowTransactionFilterChanged(CashFlowTransactionFilter value) => PublishCashFlowTransactions();
+    /// <summary>
+    /// Picking an interval only republishes the selection. The cash-flow report is not recomputed.
+    /// </summary>
+    partial void OnSelectedCashFlowIntervalChanged(CashFlowIntervalRow value) => PublishCashFlowSelection();
+    partial void OnCashFlowModelChanging(PlotModel value) => ChartTheme.Apply(value);
+    /// <summary>
+    /// Switching reports raises change notifications for the derived category-report properties,
+    /// then clears the category selection before recomputing so a row from the old report is not
+    /// kept.
+    /// </summary>
+    partial void OnSelectedReportChanged(ReportType value)
+    {
+        OnPropertyChanged(nameof(IsSelectedReportLocked));
+        OnPropertyChanged(nameof(IsDetailedCategoryReport));
+        OnPropertyChanged(nameof(IsIncomeCategoryReport));
+        OnPropertyChanged(nameof(CategoryReportTitle));
+        OnPropertyChanged(nameof(CategoryReportTotalLabel));
+        OnPropertyChanged(nameof(CategoryReportEmptyText));
+        OnPropertyChanged(nameof(CategoryReportAccentBrush));
+        SelectedExpenseCategoryRow = null;
+        RecomputeCurrent();
+    }
+    /// <summary>
+    /// The "only real" filter affects every report, so all of them are recomputed, not just the
+    /// current one.
+    /// </summary>
+    partial void OnOnlyRealChanged(bool value) => RecomputeAll();
+    partial void OnSelectedOverviewPeriodChanged(OverviewPeriodOption value) => GenerateReport(RecomputeOverview);
+    partial void OnOverviewPieModelChanging(PlotModel value) => ChartTheme.Apply(value);
+    partial void OnOverviewFlowModelChanging(PlotModel value) => ChartTheme.Apply(value);
+    partial void OnCategoryPieModelChanging(PlotModel value) => ChartTheme.Apply(value);
+    partial void OnSelectedExpensePeriodKindChanged(ExpenseReportPeriodKind value) => GenerateReport(RecomputeExpensesByCategory);
+
+    partial void OnExpenseCustomStartChanged(DateTime value)
+    {
+        if (SelectedExpensePeriodKind == ExpenseReportPeriodKind.Custom)
+        {
+            GenerateReport(RecomputeExpensesByCategory);
+        }
+    }
+
+    partial void OnExpenseCustomEndChanged(DateTime value)
+    {
+        if (SelectedExpensePeriodKind == ExpenseReportPeriodKind.Custom)
+        {
+            GenerateReport(RecomputeExpensesByCategory);
+        }
+    }
+    partial void OnSelectedReportCurrencyCodeChanged(string? value)
+    {
+        // A change made while _settingReportCurrency is set, or a blank code, regenerates nothing.
+        // Only the report now selected is regenerated, and every report type not named here falls
+        // through to the category report.
+        if (_settingReportCurrency || string.IsNullOrWhiteSpace(value)) return;
+        if (SelectedReport == ReportType.Forecast) GenerateReport(RecomputeForecast);
+        else if (SelectedReport == ReportType.Accounts) GenerateReport(RecomputeAccountsReport);
+        else if (SelectedReport == ReportType.CashFlow) GenerateReport(RecomputeCashFlow);
+        else GenerateReport(RecomputeExpensesByCategory);
+    }
+    partial void OnExpenseTrendModelChanging(PlotModel value) => ChartTheme.Apply(value);
+
+    partial void OnSelectedExpenseCategoryRowChanged(ExpenseCategoryRow? value) => RecomputeExpenseSelection();
+    partial void OnForecastModelChanging(PlotModel value) => ChartTheme.Apply(value);
+
+    partial void OnSelectedForecastHorizonChanged(ForecastHorizonKind value) => GenerateReport(RecomputeForecast);
+
+    partial void OnSelectedForecastEventFilterChanged(ForecastEventFilterKind value) => PublishForecastEvents();
+
+    partial void OnForecastCustomEndChanged(DateTime value)
+    {
+        if (SelectedForecastHorizon == ForecastHorizonKind.Custom) GenerateReport(RecomputeForecast);
+    }
+
+    partial void OnForecastIncludeOverdueChanged(bool value) => GenerateReport(RecomputeForecast);
+    partial void OnForecastIncludeRecurringChanged(bool value) => GenerateReport(RecomputeForecast);
+
+    private sealed record ExpenseLine(DataTransaction Transaction, DataTrsItem Item, DataCategory Category, DataCategory? Parent, DataAccount Account, DateOnly Date, double ConvertedAmount);
+
+    [RelayCommand]
+    private void PreviousAccountsPeriod()
+    {
+        // Steps back one period: takes the start of the current period, moves to the day before
+        // it, and anchors on the start of the period containing that day. Stepping back from the
+        // start avoids skipping or repeating a period when periods differ in length.
+        var (start, _) = PeriodStart(AccountsAnchor, SelectedAccountsPeriodKind);
+        AccountsAnchor = PeriodStart(start.AddDays(-1), SelectedAccountsPeriodKind).Start;
+        GenerateReport(RecomputeAccountsReport);
+    }
+
+    [RelayCommand]
+    private void NextAccountsPeriod()
+    {
+        var (_, end) = PeriodStart(AccountsAnchor, SelectedAccountsPeriodKind);
+        // Moves forward by taking the day after the current period's end and re-anchoring on the
+        // start of the period containing it, so the anchor always sits on a period start.
+        AccountsAnchor = PeriodStart(end.AddDays(1), SelectedAccountsPeriodKind).Start;
+        GenerateReport(RecomputeAccountsReport);
+    }
+
+    [RelayCommand]
+    private void TodayAccountsPeriod()
+    {
+        AccountsAnchor = DateTime.Today;
+        GenerateReport(RecomputeAccountsReport);
+    }
+
+    [RelayCommand]
+    private void ShowPreviousCashFlowPeriod()
+    {
+        var (start, _) = PeriodStart(CashFlowAnchor, SelectedCashFlowPeriodKind);
+        CashFlowAnchor = PeriodStart(start.AddDays(-1), SelectedCashFlowPeriodKind).Start;
+        GenerateReport(RecomputeCashFlow);
+    }
+
+    [RelayCommand]
+    private void ShowNextCashFlowPeriod()
+    {
+        var (_, end) = PeriodStart(CashFlowAnchor, SelectedCashFlowPeriodKind);
+        CashFlowAnchor = PeriodStart(end.AddDays(1), SelectedCashFlowPeriodKind).Start;
+        GenerateReport(RecomputeCashFlow);
+    }
+
+    [RelayCommand]
+    private void ShowCurrentCashFlowPeriod()
+    {
+        CashFlowAnchor = DateTime.Today;
+        GenerateReport(RecomputeCashFlow);
+    }
+
+    [RelayCommand]
+    private void ToggleAllCashFlowTransactions()
+    {
+        // The flag and the button text flip together. While all transactions are shown, the button
+        // offers to return to the visible ones.
+        CashFlowShowingAllTransactions = !CashFlowShowingAllTransactions;
+        CashFlowViewAllText = CashFlowShowingAllTransactions ? GetString("reports_trends_view_visible") : GetString("reports_trends_view_all");
+        PublishCashFlowTransactions();
+    }
+
+    [RelayCommand]
+    private void ShowPreviousExpensePeriod()
+    {
+        var (start, _) = PeriodStart(ReportAnchor, SelectedExpensePeriodKind);
+        ReportAnchor = PeriodStart(start.AddDays(-1), SelectedExpensePeriodKind).Start;
+        GenerateReport(RecomputeExpensesByCategory);
+    }
+
+    [RelayCommand]
+    private void ShowNextExpensePeriod()
+    {
+        var (_, end) = PeriodStart(ReportAnchor, SelectedExpensePeriodKind);
+        ReportAnchor = PeriodStart(end.AddDays(1), SelectedExpensePeriodKind).Start;
+        GenerateReport(RecomputeExpensesByCategory);
+    }
+
+    [RelayCommand]
+    private void ShowCurrentExpensePeriod()
+    {
+        ReportAnchor = DateTime.Today;
+        GenerateReport(RecomputeExpensesByCategory);
+    }
+
+    [RelayCommand]
+    private void ToggleExpenseCategory(ExpenseCategoryRow? row)
+    {
+        // A null row, such as a command fired with no parameter, is ignored.
+        if (row is null) return;
+        row.IsExpanded = !row.IsExpanded;
+        // The flat row list is rebuilt after the toggle so that child rows appear or disappear to
+        // match IsExpanded.
+        RebuildExpenseCategoryRows();
+    }
+    [RelayCommand]
+    private void ToggleAllExpenseTransactions()
+    {
+        ExpenseShowingAllTransactions = !ExpenseShowingAllTransactions;
+        ExpenseViewAllText = ExpenseShowingAllTransactions ? GetString("reports_trends_view_visible") : GetString("reports_trends_view_all");
+        PublishExpenseTransactions();
+    }
+
+    [RelayCommand]
+    private void ToggleAllForecastEvents()
+    {
+        ForecastShowingAllEvents = !ForecastShowingAllEvents;
+        ForecastViewAllText = ForecastShowingAllEvents ? GetString("reports_trends_view_visible") : GetString("reports_trends_view_all");
+        PublishForecastEvents();
+    }
+
+    private sealed partial class CashFlowChartContext
+    {
+        public string currency;
+        public ReportsViewModel viewModel;
+        public CashFlowGrouping grouping;
+        public CaptionBarSeries income;
+        public CaptionBarSeries expenses;
+        public CaptionLineSeries? net;
+        public string[] labels;
+
+        internal string FormatCashFlowLabel(string title, double x, double y)
+        {
+            // The category axis places interval i at x = i, so rounding maps a tracker position
+            // such as 2.4 to interval 2.
+            var index = (int)Math.Round(x);
+            var value = $"{title}: {CurrencyFormat.Format(y, currency)}";
+            // Outside the range of intervals, for example between refreshes, only the value is
+            // shown, without an interval caption.
+            if (index < 0 || index >= viewModel.CashFlowIntervals.Count) return value;
+            var interval = viewModel.CashFlowIntervals[index];
+            return $"{CashFlowTrackerLabel(interval.Start, interval.End, grouping)}{Environment.NewLine}{value}";
+        }
+
+        /// <summary>
+        /// A bar's centre ((X0 + X1) / 2) identifies its interval, and Y1 is its top value. The
+        /// income series title is always used, whichever series the item came from.
+        /// </summary>
+        internal string FormatCashFlowBarLabel(RectangleBarItem item) => FormatCashFlowLabel(income.Title, (item.X0 + item.X1) / 2d, item.Y1);
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Money_Calendar.Views.Settings.Application;
+
+public partial class CurrencyDisplayCard : UserControl
+{
+    /// <summary>
+    /// This code-behind only loads the XAML; the behavior lives in the bound view model.
+    /// </summary>
+    public CurrencyDisplayCard()
+    {
+        InitializeComponent();
+    }
+}
