@@ -288,7 +288,7 @@ public static class SampleDataSeeder
             var dateUnix = CalendarHelper.UnixTimeDayStart(year, month, def.Day);
             // With no today every day is Done; otherwise day 14 with today = 10 is Scheduled, and
             // a day equal to today is still Done.
-            var state = today == null || def.Day <= today.Value ? TransactionState.Done : TransactionState.Scheduled;
+            var state = today == null || def.Day <= today.Value ? TransactionState.Done : TransactionState.Planned;
             var account = accounts[def.AccountKey];
 
             if (def.Type == TransactionType.Transfer)

@@ -214,12 +214,12 @@ namespace Money_Calendar.Licensing
                 if (Guid.Empty == activationId || activation == null) return false;
                 using (ApiClient apiClient = new ApiClient(ApiBaseUrl))
                 {
-                    var request = new ActivationRecord
+                    var request = new DeviceSession
                     { 
                         Id = activationId,
-                        Date = activation.DateStart,
+                        DateMilliseconds = activation.DateStart,
                         MachineName = activation.MachineName,
-                        VersionString = activation.Version,
+                        Version = activation.Version,
                         Platform = "windows"
                     };
 
@@ -258,23 +258,5 @@ namespace Money_Calendar.Licensing
             catch { }
             return null;
         }
-    }
-
-    public class ReleaseInfo
-    {
-        [JsonPropertyName("name")]
-        public string Name { get; set; } = "";
-
-        [JsonPropertyName("url")]
-        public string Url { get; set; } = "";
-
-        [JsonPropertyName("release_date")]
-        public long ReleaseDate { get; set; } = 0;
-
-        [JsonPropertyName("file_size")]
-        public long FileSize { get; set; } = 0;
-
-        [JsonPropertyName("changelog_url")]
-        public string ChangelogUrl { get; set; } = "";
     }
 }

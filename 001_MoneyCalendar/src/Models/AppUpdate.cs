@@ -53,4 +53,25 @@ namespace Money_Calendar.Models
         [JsonPropertyName("packages")]
         public List<AppUpdatePackage> Packages { get; set; } = [];
     }
+
+    public class AppUpdatePackage
+    {
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = "";
+
+        [JsonPropertyName("url")]
+        public string Url { get; set; } = "";
+
+        [JsonPropertyName("release_date")]
+        public long ReleaseDate { get; set; } = 0;
+
+        [JsonPropertyName("file_size")]
+        public long FileSize { get; set; } = 0;
+
+        [JsonPropertyName("changelog_url")]
+        public string ChangelogUrl { get; set; } = "";
+
+        [JsonPropertyName("file_hash")]
+        public string FileHash { get; set; } = "";
+    }
 }

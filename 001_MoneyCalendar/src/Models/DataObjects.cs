@@ -269,4 +269,54 @@ namespace Money_Calendar.Models
             }
         }
     }
+
+
+    /// <summary>
+    /// Account holding money in one currency.
+    /// </summary>
+    public class DataAccount
+    {
+        public long Id { get; set; }
+        public string Name { get; set; } = "";
+        public string CurrencyCode { get; set; } = "";
+        public string Icon { get; set; } = "";
+        public AccountType AccountType { get; set; }
+    }
+
+
+    /// <summary>
+    /// Category of expense (Type 0) or income (Type 1); ParentId 0 is a top-level category.
+    /// </summary>
+    public class DataCategory
+    {
+        public long Id { get; set; }
+        public long ParentId { get; set; }
+        public string Name { get; set; } = "";
+        public long Type { get; set; }
+        public string Icon { get; set; } = "";
+        public string Color { get; set; } = "";
+    }
+
+
+    /// <summary>
+    /// Currency known to the program, keyed by its ISO code.
+    /// </summary>
+    public class DataCurrency
+    {
+        public long Id { get; set; }
+        public string Code { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Symbol { get; set; } = "";
+    }
+
+
+    /// <summary>
+    /// Tag with a name and a colour.
+    /// </summary>
+    public class DataTag
+    {
+        public long Id { get; set; }
+        public string Name { get; set; } = "";
+        public string Color { get; set; } = "";
+    }
 }

@@ -1,7 +1,8 @@
 namespace Money_Calendar.Models
 {
     /// <summary>
-    /// Type of transaction.
+    /// Type of transaction. Transfer moves money between accounts, so it pairs with the AccountTo
+    /// and AmountTo CSV fields.
     /// </summary>
     public enum TransactionType
     {
@@ -26,11 +27,6 @@ namespace Money_Calendar.Models
     /// </summary>
     public enum RecurrenceFrequency
     {
-        /// <summary>
-        /// One-time transaction.
-        /// </summary>
-        None,
-
         /// <summary>
         /// Every n days.
         /// </summary>

@@ -18,7 +18,7 @@ public static class CurrencyFormat
         // Without a currency the amount is a plain two-decimal number.
         if (string.IsNullOrEmpty(currencyCode))
         {
-            if (negativeFormat == NegativeAmountFormat.SystemDefault)
+            if (negativeFormat == NegativeAmountFormat.System)
             {
                 return amount.ToString("0.00", CultureInfo.CurrentCulture);
             }
@@ -34,8 +34,8 @@ public static class CurrencyFormat
             CultureInfo currencyCulture = (CultureInfo)CultureInfo.CurrentCulture.Clone();
             currencyCulture.NumberFormat.CurrencySymbol = GetSymbol(currencyCode);
 
-            if (negativeFormat == NegativeAmountFormat.SystemDefault &&
-                symbolPosition == CurrencySymbolPosition.SystemDefault)
+            if (negativeFormat == NegativeAmountFormat.System &&
+                symbolPosition == CurrencySymbolPosition.System)
             {
                 return amount.ToString("C", currencyCulture);
             }
@@ -59,13 +59,13 @@ public static class CurrencyFormat
 
             // With the system default, parentheses are used only when the culture's negative
             // currency pattern uses them.
-            NegativeAmountFormat effective = negativeFormat == NegativeAmountFormat.SystemDefault
+            NegativeAmountFormat effective = negativeFormat == NegativeAmountFormat.System
                 ? SystemUsesParentheses(currencyCulture.NumberFormat.CurrencyNegativePattern)
                     ? NegativeAmountFormat.Parentheses
                     : NegativeAmountFormat.MinusSign
                 : negativeFormat;
 
-            string negativeSign = negativeFormat == NegativeAmountFormat.SystemDefault
+            string negativeSign = negativeFormat == NegativeAmountFormat.System
                 ? currencyCulture.NumberFormat.NegativeSign
                 : "−";
 
@@ -78,10 +78,10 @@ public static class CurrencyFormat
             string withSymbol = symbolPosition == CurrencySymbolPosition.BeforeAmount
                 ? currencyCode + fallback
                 : fallback + " " + currencyCode;
-            NegativeAmountFormat effective = negativeFormat == NegativeAmountFormat.SystemDefault
+            NegativeAmountFormat effective = negativeFormat == NegativeAmountFormat.System
                 ? NegativeAmountFormat.MinusSign
                 : negativeFormat;
-            string negativeSign = negativeFormat == NegativeAmountFormat.SystemDefault
+            string negativeSign = negativeFormat == NegativeAmountFormat.System
                 ? CultureInfo.CurrentCulture.NumberFormat.NegativeSign
                 : "−";
             return ApplyNegativeFormat(withSymbol, amount, effective, negativeSign);

@@ -191,7 +191,7 @@ public static class TransactionRepository
       }
       else
       {
-        newState = TransactionState.Pending;
+        newState = TransactionState.Planned;
       }
     }
 

@@ -216,7 +216,7 @@ public static class CsvService
                 ? Math.Abs(atVal) : Math.Abs(amount);
 
             rows.Add(new CsvMappedRow(
-                Line: r + 2,
+                LineNumber: r + 2,
                 Date: date,
                 Type: type,
                 Title: title,
@@ -225,7 +225,7 @@ public static class CsvService
                 Payee: Field("Payee"),
                 Comments: Field("Comments"),
                 ExtId: Field("ExtId"),
-                AccountToName: Field("AccountTo"),
+                AccountTo: Field("AccountTo"),
                 AmountTo: amountTo,
                 Error: error));
         }

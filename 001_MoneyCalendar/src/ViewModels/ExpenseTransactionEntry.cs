@@ -33,7 +33,7 @@ public sealed record ExpenseTransactionEntry(
     /// <summary>Gets the row status tool-tip.</summary>
     public string StatusToolTip => this.Transaction.IsVirtual
         ? Resources.ToolTip_ScheduledTransaction
-        : this.Transaction.State == TransactionState.Completed
+        : this.Transaction.State == TransactionState.Done
             ? Resources.ToolTip_CompletedTransaction
             : Resources.ToolTip_PlannedTransaction;
 }

@@ -59,7 +59,7 @@ public partial class RecurringRulesViewModel : ObservableObject
 
     public bool IsFormVisible => SelectedRule != null || IsAdding;
     /// <summary>Free limit of building up to 5 recurring rules</summary>
-    public bool AtFreeLimit => !_main.IsPro && Rules.Count >= 5;
+    public bool AtFreeLimit => !_main.IsPro && Rules.Count >= FeatureAccessService.FreeRecurringRuleLimit;
     public string FormTitle => IsAdding ? Prop.Title_NewRecurringTransaction : (SelectedRule?.Title ?? "");
     public bool CanDelete => SelectedRule != null;
 

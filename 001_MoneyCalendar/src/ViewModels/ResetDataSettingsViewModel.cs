@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Money_Calendar.Data.SqliteDb;
+using static Money_Calendar.Data.SqliteDb;
 using Money_Calendar.Services;
 using System;
 

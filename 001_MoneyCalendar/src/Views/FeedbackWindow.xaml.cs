@@ -63,7 +63,7 @@ namespace Money_Calendar.Views
                 ProductVersion = ProductInfo.RTMProductVersion,
                 FeedbackActivationId = LicenseManager.Instance().GetActivationId().ToString(),
                 FeedbackUserEmail = EmailText.Text.Trim(),
-                FeedbackUserName = Identity?.Activation.User.UserName ?? ""
+                FeedbackUserName = Identity?.Activation.User.Name ?? ""
             };
 
             // Блокировка кнопки и ожидание результата отправки сообщения обратной связи

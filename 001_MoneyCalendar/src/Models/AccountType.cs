@@ -1,3 +1,0 @@
-namespace Money_Calendar.Models;
-
-public enum AccountType { Cash, DebitCard, CreditCard, Savings, Checking }

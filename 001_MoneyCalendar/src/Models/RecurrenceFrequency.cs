@@ -1,3 +1,0 @@
-namespace Money_Calendar.Models;
-
-public enum RecurrenceFrequency { Daily, Weekly, Monthly, Yearly }
