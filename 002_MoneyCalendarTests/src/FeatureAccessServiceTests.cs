@@ -9,13 +9,13 @@ public sealed class FeatureAccessServiceTests
     /// a row here.
     /// </summary>
     [Theory]
-    [InlineData(ProFeature.CustomRecap)]
-    [InlineData(ProFeature.SharedEntries)]
-    [InlineData(ProFeature.IconLabels)]
-    [InlineData(ProFeature.FontStyles)]
-    [InlineData(ProFeature.Tags)]
-    [InlineData(ProFeature.Filters)]
-    [InlineData(ProFeature.UnlimitedRecurring)]
+    [InlineData(ProFeature.AdvancedReports)]
+    [InlineData(ProFeature.UnlimitedRecurringRules)]
+    [InlineData(ProFeature.Backup)]
+    [InlineData(ProFeature.ExchangeRateDownload)]
+    [InlineData(ProFeature.Import)]
+    [InlineData(ProFeature.Export)]
+    [InlineData(ProFeature.DatabaseEncryption)]
     public void EveryDeclaredFeatureRequiresPro(ProFeature feature)
     {
         Assert.False(FeatureAccessService.CanUse(feature, isPro: false));

@@ -1,4 +1,4 @@
-using Money_Calendar.ISV;
+using Money_Calendar.Licensing;
 using Money_Calendar.Services;
 
 namespace Money_Calendar.Tests;
@@ -68,18 +68,18 @@ public sealed class LicenseStateServiceTests
     /// Builds a license with a fresh id; the three payload fields are the machine, the license type
     /// and the end time in Unix milliseconds.
     /// </summary>
-    private static lvlfiwFbfhwwblLRlTlihTRTirrwvfFR License(
+    private static ActivationResponse License(
         string machine,
         string type,
         long finish)
         => new()
         {
-            rlMUwffwvhRvFFMrwblTMbliQhiUFlli = Guid.NewGuid(),
-            hwRhFmQUFiTTvfMQMFlmUrvwFfFwUhwh = new lUiMfbwmlQrQvlMLmfmTihMhMQMLRhlF
+            ActivationId = Guid.NewGuid(),
+            Activation = new LicenseInfo
             {
-                fbbwQlbFQFfiFQvMvfrrlLrThLbvhbbF = machine,
-                QfilfTrRMUmbQbhmFfUUMQRFQRRhvirh = type,
-                fUUwmmfRiTRlbMwfTTMURrbLRvlmLRhw = finish
+                MachineName = machine,
+                LicenseType = type,
+                DateFinish = finish
             }
         };
 }
