@@ -2,8 +2,6 @@ using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FluentIcons.Common;
-using Money_Calendar.Globalization;
-using Money_Calendar.Localization;
 using Money_Calendar.Models;
 using Money_Calendar.Repositories;
 using Money_Calendar.Services;
@@ -16,10 +14,6 @@ namespace Money_Calendar.ViewModels;
 
 public partial class ReportsViewModel : ObservableObject
 {
- [ObservableProperty] private string forecastMessage = "";
- [ObservableProperty] private bool forecastHasMessage;
- [ObservableProperty] private bool forecastShowingAllEvents;
- [ObservableProperty] private string forecastViewAllText = GetString("reports_forecast_view_all");
     partial void OnSelectedAccountsPeriodKindChanged(AccountsReportPeriodKind value) => GenerateReport(RecomputeAccountsReport);
     /// <summary>
     /// Custom start and end dates only regenerate the report while the custom period kind is
@@ -122,116 +116,6 @@ public partial class ReportsViewModel : ObservableObject
     partial void OnForecastIncludeRecurringChanged(bool value) => GenerateReport(RecomputeForecast);
 
     private sealed record ExpenseLine(DataTransaction Transaction, DataTrsItem Item, DataCategory Category, DataCategory? Parent, DataAccount Account, DateOnly Date, double ConvertedAmount);
-
-    [RelayCommand]
-    private void PreviousAccountsPeriod()
-    {
-        // Steps back one period: takes the start of the current period, moves to the day before
-        // it, and anchors on the start of the period containing that day. Stepping back from the
-        // start avoids skipping or repeating a period when periods differ in length.
-        var (start, _) = PeriodStart(AccountsAnchor, SelectedAccountsPeriodKind);
-        AccountsAnchor = PeriodStart(start.AddDays(-1), SelectedAccountsPeriodKind).Start;
-        GenerateReport(RecomputeAccountsReport);
-    }
-
-    [RelayCommand]
-    private void NextAccountsPeriod()
-    {
-        var (_, end) = PeriodStart(AccountsAnchor, SelectedAccountsPeriodKind);
-        // Moves forward by taking the day after the current period's end and re-anchoring on the
-        // start of the period containing it, so the anchor always sits on a period start.
-        AccountsAnchor = PeriodStart(end.AddDays(1), SelectedAccountsPeriodKind).Start;
-        GenerateReport(RecomputeAccountsReport);
-    }
-
-    [RelayCommand]
-    private void TodayAccountsPeriod()
-    {
-        AccountsAnchor = DateTime.Today;
-        GenerateReport(RecomputeAccountsReport);
-    }
-
-    [RelayCommand]
-    private void ShowPreviousCashFlowPeriod()
-    {
-        var (start, _) = PeriodStart(CashFlowAnchor, SelectedCashFlowPeriodKind);
-        CashFlowAnchor = PeriodStart(start.AddDays(-1), SelectedCashFlowPeriodKind).Start;
-        GenerateReport(RecomputeCashFlow);
-    }
-
-    [RelayCommand]
-    private void ShowNextCashFlowPeriod()
-    {
-        var (_, end) = PeriodStart(CashFlowAnchor, SelectedCashFlowPeriodKind);
-        CashFlowAnchor = PeriodStart(end.AddDays(1), SelectedCashFlowPeriodKind).Start;
-        GenerateReport(RecomputeCashFlow);
-    }
-
-    [RelayCommand]
-    private void ShowCurrentCashFlowPeriod()
-    {
-        CashFlowAnchor = DateTime.Today;
-        GenerateReport(RecomputeCashFlow);
-    }
-
-    [RelayCommand]
-    private void ToggleAllCashFlowTransactions()
-    {
-        // The flag and the button text flip together. While all transactions are shown, the button
-        // offers to return to the visible ones.
-        CashFlowShowingAllTransactions = !CashFlowShowingAllTransactions;
-        CashFlowViewAllText = CashFlowShowingAllTransactions ? GetString("reports_trends_view_visible") : GetString("reports_trends_view_all");
-        PublishCashFlowTransactions();
-    }
-
-    [RelayCommand]
-    private void ShowPreviousExpensePeriod()
-    {
-        var (start, _) = PeriodStart(ReportAnchor, SelectedExpensePeriodKind);
-        ReportAnchor = PeriodStart(start.AddDays(-1), SelectedExpensePeriodKind).Start;
-        GenerateReport(RecomputeExpensesByCategory);
-    }
-
-    [RelayCommand]
-    private void ShowNextExpensePeriod()
-    {
-        var (_, end) = PeriodStart(ReportAnchor, SelectedExpensePeriodKind);
-        ReportAnchor = PeriodStart(end.AddDays(1), SelectedExpensePeriodKind).Start;
-        GenerateReport(RecomputeExpensesByCategory);
-    }
-
-    [RelayCommand]
-    private void ShowCurrentExpensePeriod()
-    {
-        ReportAnchor = DateTime.Today;
-        GenerateReport(RecomputeExpensesByCategory);
-    }
-
-    [RelayCommand]
-    private void ToggleExpenseCategory(ExpenseCategoryRow? row)
-    {
-        // A null row, such as a command fired with no parameter, is ignored.
-        if (row is null) return;
-        row.IsExpanded = !row.IsExpanded;
-        // The flat row list is rebuilt after the toggle so that child rows appear or disappear to
-        // match IsExpanded.
-        RebuildExpenseCategoryRows();
-    }
-    [RelayCommand]
-    private void ToggleAllExpenseTransactions()
-    {
-        ExpenseShowingAllTransactions = !ExpenseShowingAllTransactions;
-        ExpenseViewAllText = ExpenseShowingAllTransactions ? GetString("reports_trends_view_visible") : GetString("reports_trends_view_all");
-        PublishExpenseTransactions();
-    }
-
-    [RelayCommand]
-    private void ToggleAllForecastEvents()
-    {
-        ForecastShowingAllEvents = !ForecastShowingAllEvents;
-        ForecastViewAllText = ForecastShowingAllEvents ? GetString("reports_trends_view_visible") : GetString("reports_trends_view_all");
-        PublishForecastEvents();
-    }
 
     private sealed partial class CashFlowChartContext
     {
