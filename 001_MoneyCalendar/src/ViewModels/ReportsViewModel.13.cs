@@ -202,7 +202,7 @@ public partial class ReportsViewModel : ObservableObject
         public CaptionScatterSeries incomeMarkers;
         public CaptionScatterSeries expenseMarkers;
         public CaptionScatterSeries transferMarkers;
-        public Dictionary<long, (double, DateOnly)> accountLowest;
+        public Dictionary<long, (double Balance, DateOnly Day)> accountLowest;
         public Func<DataTransaction, bool> transactionFilter;
         public Func<DataAccount, bool> accountFilter;
         public Func<DataAccount, double> accountValue;

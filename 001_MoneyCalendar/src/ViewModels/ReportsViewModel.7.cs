@@ -24,33 +24,6 @@ namespace Money_Calendar.ViewModels;
 
 public partial class ReportsViewModel : ObservableObject
 {
-	private sealed partial class ForecastChartState
-	{
-		public ReportsViewModel owner;
-
-		public DateOnly today;
-
-		public DateOnly end;
-
-		public string currency;
-
-		public HashSet<long> selectedIds;
-
-		public long todayEnd;
-
-		public Dictionary<long, double> balances;
-
-		public Dictionary<long, (double Balance, DateOnly Day)> accountLowest;
-
-		public CaptionLineSeries line;
-
-		public CaptionScatterSeries incomeMarkers;
-
-		public CaptionScatterSeries expenseMarkers;
-
-		public CaptionScatterSeries transferMarkers;
-	}
-
 	private void RecomputeForecast()
 	{
 		ForecastChartState state = new ForecastChartState { owner = this };
