@@ -13,6 +13,7 @@ using Money_Calendar.Models;
 using Money_Calendar.Properties;
 using Money_Calendar.Repositories;
 using Money_Calendar.Services;
+using Money_Calendar.Themes;
 using OxyPlot;
 
 namespace Money_Calendar.ViewModels;
