@@ -216,7 +216,7 @@ public partial class ReportsViewModel : ObservableObject
         {
             // The end of today is inclusive, so anything completed at any time today counts as
             // already in the balance.
-            return t.State == TransactionState.Completed && t.DateTimeUnix <= todayEnd;
+            return t.State == TransactionState.Done && t.DateTimeUnix <= todayEnd;
         }
 
         internal bool IsInForecast(DataTransaction t)
@@ -242,7 +242,7 @@ public partial class ReportsViewModel : ObservableObject
 
             // Completed transactions dated today are left out because the starting balance already
             // includes them; completed ones after today still count.
-            return t.State != TransactionState.Completed || date > today;
+            return t.State != TransactionState.Done || date > today;
         }
 
         internal bool IsSelectedTransaction(DataTransaction t)

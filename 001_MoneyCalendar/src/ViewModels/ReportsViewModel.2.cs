@@ -113,7 +113,7 @@ public partial class ReportsViewModel : ObservableObject
 
     private CashFlowGrouping EffectiveCashFlowGrouping(DateOnly start, DateOnly end)
     {
-        if (SelectedCashFlowGrouping != CashFlowGrouping.Automatic) return SelectedCashFlowGrouping;
+        if (SelectedCashFlowGrouping != CashFlowGrouping.Auto) return SelectedCashFlowGrouping;
         var days = end.DayNumber - start.DayNumber + 1;
         // Automatic grouping picks by inclusive day count. Up to 45 days is daily, up to 180 is
         // weekly, up to 1096 (3×365+1) is monthly, and anything longer is yearly.

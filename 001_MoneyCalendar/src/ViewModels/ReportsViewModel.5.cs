@@ -33,9 +33,9 @@ public partial class ReportsViewModel : ObservableObject
         ReplaceEntries(OverviewOverdue, overdue.Select(t => CreateOverviewEntry(t, baseCurrency, Resources.Status_Overdue, OverviewTheme.Brush("InkRed"))));
 
         var horizon = today.AddYears(5);
-        // Only pending real entries count as upcoming. Recurring projections are added up to five
+        // Only planned real entries count as upcoming. Recurring projections are added up to five
         // years ahead unless only real transactions are wanted.
-        var upcomingSource = all.Where(t => t.State == TransactionState.Pending && t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId))).ToList();
+        var upcomingSource = all.Where(t => t.State == TransactionState.Planned && t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId))).ToList();
         if (!OnlyReal)
             upcomingSource.AddRange(RecurringRepository.VirtualTransactionsRange(DayKey(today), DayKey(horizon)).Where(t => t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId))));
         ReplaceEntries(OverviewUpcomingIncome, upcomingSource.Where(t => t.Type == TransactionType.Income).OrderBy(t => t.DateTimeUnix).Take(5).Select(t => CreateOverviewEntry(t, baseCurrency, UpcomingStatus(t, today), OverviewTheme.Brush("PaidGreen"))));
