@@ -27,9 +27,9 @@ public partial class ReportsViewModel : ObservableObject
         var todayStart = CalendarHelper.UnixTimeDayStart(today.Year, today.Month, today.Day);
         var selectedIds = _main.SelectedAccountIds;
         var all = TransactionRepository.LoadTransactions();
-        // Overdue means any non-void real entry dated before today's start, done or pending; the
-        // newest five are shown first.
-        var overdue = all.Where(t => !t.IsVirtual && t.State != TransactionState.Void && t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId)) && t.DateTimeUnix < todayStart).OrderByDescending(t => t.DateTimeUnix).Take(5);
+        // Overdue means any real entry not yet done (planned or missed) dated before today's start;
+        // the newest five are shown first.
+        var overdue = all.Where(t => !t.IsVirtual && t.State != TransactionState.Done && t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId)) && t.DateTimeUnix < todayStart).OrderByDescending(t => t.DateTimeUnix).Take(5);
         ReplaceEntries(OverviewOverdue, overdue.Select(t => CreateOverviewEntry(t, baseCurrency, Resources.Status_Overdue, OverviewTheme.Brush("InkRed"))));
 
         var horizon = today.AddYears(5);
