@@ -116,34 +116,4 @@ public partial class ReportsViewModel : ObservableObject
     partial void OnForecastIncludeRecurringChanged(bool value) => GenerateReport(RecomputeForecast);
 
     private sealed record ExpenseLine(DataTransaction Transaction, DataTrsItem Item, DataCategory Category, DataCategory? Parent, DataAccount Account, DateOnly Date, double ConvertedAmount);
-
-    private sealed partial class CashFlowChartContext
-    {
-        public string currency;
-        public ReportsViewModel viewModel;
-        public CashFlowGrouping grouping;
-        public CaptionBarSeries income;
-        public CaptionBarSeries expenses;
-        public CaptionLineSeries? net;
-        public string[] labels;
-
-        internal string FormatCashFlowLabel(string title, double x, double y)
-        {
-            // The category axis places interval i at x = i, so rounding maps a tracker position
-            // such as 2.4 to interval 2.
-            var index = (int)Math.Round(x);
-            var value = $"{title}: {CurrencyFormat.Format(y, currency)}";
-            // Outside the range of intervals, for example between refreshes, only the value is
-            // shown, without an interval caption.
-            if (index < 0 || index >= viewModel.CashFlowIntervals.Count) return value;
-            var interval = viewModel.CashFlowIntervals[index];
-            return $"{CashFlowTrackerLabel(interval.Start, interval.End, grouping)}{Environment.NewLine}{value}";
-        }
-
-        /// <summary>
-        /// A bar's centre ((X0 + X1) / 2) identifies its interval, and Y1 is its top value. The
-        /// income series title is always used, whichever series the item came from.
-        /// </summary>
-        internal string FormatCashFlowBarLabel(RectangleBarItem item) => FormatCashFlowLabel(income.Title, (item.X0 + item.X1) / 2d, item.Y1);
-    }
 }

@@ -16,37 +16,6 @@ namespace Money_Calendar.ViewModels;
 public partial class ReportsViewModel : ObservableObject
 {
     /// <summary>
-    /// Tooltip and label helpers for the cash flow chart series.
-    /// </summary>
-    private sealed partial class CashFlowChartContext
-    {
-        internal string ExpenseBarTooltip(RectangleBarItem item)
-        {
-            // Bar tooltips use the bar's horizontal centre, which rounds to the bucket index; Y1
-            // is the bar's top value.
-            return FormatCashFlowLabel(expenses.Title, (item.X0 + item.X1) / 2d, item.Y1);
-        }
-
-        internal string ExpenseLineTooltip(DataPoint point)
-        {
-            return FormatCashFlowLabel(net.Title, point.X, point.Y);
-        }
-
-        internal string ExpenseLabelAt(double x)
-        {
-            // Category positions are whole numbers, so rounding maps a point between ticks to the
-            // nearest label; anything outside the range gets an empty label.
-            var index = (int)Math.Round(x);
-            if (index < 0 || index >= labels.Length)
-            {
-                return "";
-            }
-
-            return labels[index];
-        }
-    }
-
-    /// <summary>
     /// Tooltip and label helpers for the interval based cash flow chart.
     /// </summary>
     private sealed class CashFlowChartFormatter

@@ -324,6 +324,29 @@ public partial class ReportsViewModel : ObservableObject
         model.IsLegendVisible = true;
         model.Legends.Add(new Legend { LegendPosition = LegendPosition.BottomCenter, LegendPlacement = LegendPlacement.Outside, LegendOrientation = LegendOrientation.Horizontal });
         CashFlowModel = model;
+
+        // A bar's centre ((X0 + X1) / 2) lies left of its slot for income and right of it for
+        // expenses, which gives the series title, and Y1 is its top value.
+        string DescribeCashFlowBar(RectangleBarItem item)
+        {
+            var x = (item.X0 + item.X1) / 2d;
+            return DescribeCashFlowValue(x < Math.Round(x) ? Resources.Option_Income : Resources.Option_Expenses, x, item.Y1);
+        }
+
+        string DescribeCashFlowPoint(DataPoint point) => DescribeCashFlowValue(CashFlowCumulative ? Resources.Text_CumulativeNetFlow : Resources.Title_NetCashFlow, point.X, point.Y);
+
+        string DescribeCashFlowValue(string title, double x, double y)
+        {
+            // The category axis places interval i at x = i, so rounding maps a tracker position
+            // such as 2.4 to interval 2.
+            var index = (int)Math.Round(x);
+            var value = $"{title}: {CurrencyFormat.Format(y, currency)}";
+            // Outside the range of intervals, for example between refreshes, only the value is
+            // shown, without an interval caption.
+            if (index < 0 || index >= CashFlowIntervals.Count) return value;
+            var interval = CashFlowIntervals[index];
+            return $"{CashFlowTrackerLabel(interval.Start, interval.End, grouping)}{Environment.NewLine}{value}";
+        }
     }
 
     private void PublishCashFlowSelection()
