@@ -16,60 +16,6 @@ namespace Money_Calendar.ViewModels;
 public partial class ReportsViewModel : ObservableObject
 {
     /// <summary>
-    /// Tooltip and label helpers for the interval based cash flow chart.
-    /// </summary>
-    private sealed class CashFlowChartFormatter
-    {
-        public List<(DateOnly, DateOnly, string, string)> buckets;
-        public string baseCurrency;
-        public CaptionBarSeries incomeSeries;
-        public CaptionBarSeries expenseSeries;
-        public CaptionLineSeries balanceSeries;
-        public string[] labels;
-
-        internal string FormatTooltip(string title, double x, double y)
-        {
-            var index = (int)Math.Round(x);
-            // An index outside the bucket list yields an empty period, and the tooltip then shows
-            // only the amount line.
-            var period = index >= 0 && index < buckets.Count ? buckets[index].Item4 : "";
-            var amount = title + ": " + CurrencyFormat.Format(y, baseCurrency);
-            if (period.Length != 0)
-            {
-                return period + Environment.NewLine + amount;
-            }
-
-            return amount;
-        }
-
-        internal string IncomeBarTooltip(RectangleBarItem item)
-        {
-            return FormatTooltip(incomeSeries.Title, (item.X0 + item.X1) / 2d, item.Y1);
-        }
-
-        internal string ExpenseBarTooltip(RectangleBarItem item)
-        {
-            return FormatTooltip(expenseSeries.Title, (item.X0 + item.X1) / 2d, item.Y1);
-        }
-
-        internal string BalanceLineTooltip(DataPoint point)
-        {
-            return FormatTooltip(balanceSeries.Title, point.X, point.Y);
-        }
-
-        internal string LabelAt(double value)
-        {
-            var index = (int)Math.Round(value);
-            if (index < 0 || index >= labels.Length)
-            {
-                return "";
-            }
-
-            return labels[index];
-        }
-    }
-
-    /// <summary>
     /// Selection and day boundaries shared by the overview overdue and upcoming lists.
     /// </summary>
     private sealed class OverviewQueryState

@@ -447,5 +447,20 @@ public partial class ReportsViewModel : ObservableObject
             LegendOrientation = LegendOrientation.Horizontal
         });
         return model;
+
+        string Tip(RectangleBarItem bar, string title)
+        {
+            // The bar's centre rounds to its bucket index. An index outside the bucket list yields
+            // an empty period, and the tooltip then shows only the amount line.
+            var index = (int)System.Math.Round((bar.X0 + bar.X1) / 2d);
+            var period = index >= 0 && index < buckets.Count ? buckets[index].Tip : "";
+            var amount = title + ": " + CurrencyFormat.Format(bar.Y1, baseCurrency);
+            if (period.Length != 0)
+            {
+                return period + System.Environment.NewLine + amount;
+            }
+
+            return amount;
+        }
     }
 }
