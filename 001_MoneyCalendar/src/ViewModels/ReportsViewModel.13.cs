@@ -16,91 +16,6 @@ namespace Money_Calendar.ViewModels;
 public partial class ReportsViewModel : ObservableObject
 {
     /// <summary>
-    /// Tooltip and label helpers for the cash flow chart series.
-    /// </summary>
-    private sealed partial class CashFlowChartContext
-    {
-        internal string ExpenseBarTooltip(RectangleBarItem item)
-        {
-            // Bar tooltips use the bar's horizontal centre, which rounds to the bucket index; Y1
-            // is the bar's top value.
-            return FormatCashFlowLabel(expenses.Title, (item.X0 + item.X1) / 2d, item.Y1);
-        }
-
-        internal string ExpenseLineTooltip(DataPoint point)
-        {
-            return FormatCashFlowLabel(net.Title, point.X, point.Y);
-        }
-
-        internal string ExpenseLabelAt(double x)
-        {
-            // Category positions are whole numbers, so rounding maps a point between ticks to the
-            // nearest label; anything outside the range gets an empty label.
-            var index = (int)Math.Round(x);
-            if (index < 0 || index >= labels.Length)
-            {
-                return "";
-            }
-
-            return labels[index];
-        }
-    }
-
-    /// <summary>
-    /// Tooltip and label helpers for the interval based cash flow chart.
-    /// </summary>
-    private sealed class CashFlowChartFormatter
-    {
-        public List<(DateOnly, DateOnly, string, string)> buckets;
-        public string baseCurrency;
-        public CaptionBarSeries incomeSeries;
-        public CaptionBarSeries expenseSeries;
-        public CaptionLineSeries balanceSeries;
-        public string[] labels;
-
-        internal string FormatTooltip(string title, double x, double y)
-        {
-            var index = (int)Math.Round(x);
-            // An index outside the bucket list yields an empty period, and the tooltip then shows
-            // only the amount line.
-            var period = index >= 0 && index < buckets.Count ? buckets[index].Item4 : "";
-            var amount = title + ": " + CurrencyFormat.Format(y, baseCurrency);
-            if (period.Length != 0)
-            {
-                return period + Environment.NewLine + amount;
-            }
-
-            return amount;
-        }
-
-        internal string IncomeBarTooltip(RectangleBarItem item)
-        {
-            return FormatTooltip(incomeSeries.Title, (item.X0 + item.X1) / 2d, item.Y1);
-        }
-
-        internal string ExpenseBarTooltip(RectangleBarItem item)
-        {
-            return FormatTooltip(expenseSeries.Title, (item.X0 + item.X1) / 2d, item.Y1);
-        }
-
-        internal string BalanceLineTooltip(DataPoint point)
-        {
-            return FormatTooltip(balanceSeries.Title, point.X, point.Y);
-        }
-
-        internal string LabelAt(double value)
-        {
-            var index = (int)Math.Round(value);
-            if (index < 0 || index >= labels.Length)
-            {
-                return "";
-            }
-
-            return labels[index];
-        }
-    }
-
-    /// <summary>
     /// Selection and day boundaries shared by the overview overdue and upcoming lists.
     /// </summary>
     private sealed class OverviewQueryState
@@ -202,7 +117,7 @@ public partial class ReportsViewModel : ObservableObject
         public CaptionScatterSeries incomeMarkers;
         public CaptionScatterSeries expenseMarkers;
         public CaptionScatterSeries transferMarkers;
-        public Dictionary<long, (double, DateOnly)> accountLowest;
+        public Dictionary<long, (double Balance, DateOnly Day)> accountLowest;
         public Func<DataTransaction, bool> transactionFilter;
         public Func<DataAccount, bool> accountFilter;
         public Func<DataAccount, double> accountValue;
@@ -216,7 +131,7 @@ public partial class ReportsViewModel : ObservableObject
         {
             // The end of today is inclusive, so anything completed at any time today counts as
             // already in the balance.
-            return t.State == TransactionState.Completed && t.DateTimeUnix <= todayEnd;
+            return t.State == TransactionState.Done && t.DateTimeUnix <= todayEnd;
         }
 
         internal bool IsInForecast(DataTransaction t)
@@ -242,7 +157,7 @@ public partial class ReportsViewModel : ObservableObject
 
             // Completed transactions dated today are left out because the starting balance already
             // includes them; completed ones after today still count.
-            return t.State != TransactionState.Completed || date > today;
+            return t.State != TransactionState.Done || date > today;
         }
 
         internal bool IsSelectedTransaction(DataTransaction t)

@@ -13,6 +13,7 @@ using Money_Calendar.Models;
 using Money_Calendar.Properties;
 using Money_Calendar.Repositories;
 using Money_Calendar.Services;
+using Money_Calendar.Themes;
 using OxyPlot;
 
 namespace Money_Calendar.ViewModels;
@@ -26,15 +27,15 @@ public partial class ReportsViewModel : ObservableObject
         var todayStart = CalendarHelper.UnixTimeDayStart(today.Year, today.Month, today.Day);
         var selectedIds = _main.SelectedAccountIds;
         var all = TransactionRepository.LoadTransactions();
-        // Overdue means any non-void real entry dated before today's start, done or pending; the
-        // newest five are shown first.
-        var overdue = all.Where(t => !t.IsVirtual && t.State != TransactionState.Void && t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId)) && t.DateTimeUnix < todayStart).OrderByDescending(t => t.DateTimeUnix).Take(5);
+        // Overdue means any real entry not yet done (planned or missed) dated before today's start;
+        // the newest five are shown first.
+        var overdue = all.Where(t => !t.IsVirtual && t.State != TransactionState.Done && t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId)) && t.DateTimeUnix < todayStart).OrderByDescending(t => t.DateTimeUnix).Take(5);
         ReplaceEntries(OverviewOverdue, overdue.Select(t => CreateOverviewEntry(t, baseCurrency, Resources.Status_Overdue, OverviewTheme.Brush("InkRed"))));
 
         var horizon = today.AddYears(5);
-        // Only pending real entries count as upcoming. Recurring projections are added up to five
+        // Only planned real entries count as upcoming. Recurring projections are added up to five
         // years ahead unless only real transactions are wanted.
-        var upcomingSource = all.Where(t => t.State == TransactionState.Pending && t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId))).ToList();
+        var upcomingSource = all.Where(t => t.State == TransactionState.Planned && t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId))).ToList();
         if (!OnlyReal)
             upcomingSource.AddRange(RecurringRepository.VirtualTransactionsRange(DayKey(today), DayKey(horizon)).Where(t => t.AccountId > 0 && (selectedIds == null || selectedIds.Contains(t.AccountId))));
         ReplaceEntries(OverviewUpcomingIncome, upcomingSource.Where(t => t.Type == TransactionType.Income).OrderBy(t => t.DateTimeUnix).Take(5).Select(t => CreateOverviewEntry(t, baseCurrency, UpcomingStatus(t, today), OverviewTheme.Brush("PaidGreen"))));
