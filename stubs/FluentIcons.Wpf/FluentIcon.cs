@@ -29,10 +29,12 @@ public class FluentIcon : TextBlock
     {
         Icon.Checkmark => "\u2713",
         Icon.Clock => "\u25F7",
-        Icon.ErrorCircle => "\u26A0",
+        Icon.ErrorCircle => "\u2297",
+        Icon.Warning => "\u26A0",
         Icon.ArrowUp => "\u2191",
         Icon.ArrowDown => "\u2193",
         Icon.ArrowBidirectionalUpDown => "\u2195",
+        Icon.ArrowCircleDown => "\u2B07",
         _ => "",
     };
 }
