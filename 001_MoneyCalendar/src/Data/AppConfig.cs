@@ -19,6 +19,13 @@ namespace Money_Calendar.Data {
         public int BackupKeepCount { get; set; } = 5;
         public string Theme { get; set; } = "System";
 
+        // Addresses of the outside servers, so a config.json can point them at another host.
+        public string LicenseApiBaseUrl { get; set; } = "";
+        public string RatesApiBase { get; set; } = "https://api.rates.example/v1/YOUR_APP_ID";
+        public string UpdateEndpoint { get; set; } = "https://public.updates.example/api/v5/version/money_calendar:windows";
+        public string CrashEndpoint { get; set; } = "https://reports.example/api/v4/crashes";
+        public string FeedbackEndpoint { get; set; } = "https://reports.example/api/v4/feedback";
+
         // ── Persistence ──────────────────────────────────────────────────────────
 
         private static readonly string ConfigFolder =
