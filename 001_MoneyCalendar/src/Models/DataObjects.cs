@@ -254,8 +254,7 @@ namespace Money_Calendar.Models
                 // Interval is used as stored, with no clamping. A value of 0 shows as "Every 0
                 // days", and -3 as "Every -3 weeks". Only exactly 1 gets the single-word form.
                 long interval = Interval;
-                // None (a one-time rule) and any value outside the enum both give "?". For
-                // example, Weekly with Interval 2 gives "Every 2 weeks", Monthly with 1 gives
+                // Any value outside the enum gives "?". For example, Weekly with Interval 2 gives "Every 2 weeks", Monthly with 1 gives
                 // "Monthly", and Yearly with 3 gives "Every 3 years". The labels are fixed English
                 // text.
                 return Frequency switch

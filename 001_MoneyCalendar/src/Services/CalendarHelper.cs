@@ -81,12 +81,14 @@ public static class CalendarHelper
             // Packed as yyyyMMdd, e.g. 2024-03-05 becomes 20240305, so the ints sort by date.
             dates.Add(current.Year * 10000 + current.Month * 100 + current.Day);
 
+            // Months and years count from the start, so a rule on the 31st falls on the 28th in
+            // February and on the 31st again in March.
             DateTime? next = frequency switch
             {
                 RecurrenceFrequency.Daily => current.AddDays(step),
                 RecurrenceFrequency.Weekly => current.AddDays(7 * step),
-                RecurrenceFrequency.Monthly => current.AddMonths(step),
-                RecurrenceFrequency.Yearly => current.AddYears(step),
+                RecurrenceFrequency.Monthly => start.AddMonths(step * dates.Count),
+                RecurrenceFrequency.Yearly => start.AddYears(step * dates.Count),
                 _ => null,
             };
             // Unknown frequencies stop after the start date alone; the second test guards against
