@@ -442,6 +442,7 @@ public static class Resources
     public static string Question_DeleteTransaction => Get("Question_DeleteTransaction");
     public static string Question_DeleteTransactions => Get("Question_DeleteTransactions");
     public static string Text_DeleteSkippedRecurring => Get("Text_DeleteSkippedRecurring");
+    public static string Text_NoTransactions => Get("Text_NoTransactions");
     public static string Title_DeleteTransactions => Get("Title_DeleteTransactions");
     public static string Text_UpdateVersion => Get("Text_UpdateVersion");
     public static string Text_Released => Get("Text_Released");
