@@ -480,6 +480,10 @@ public static class Resources
     public static string Option_Weekly => Get("Option_Weekly");
     public static string Option_Monthly => Get("Option_Monthly");
     public static string Option_Yearly => Get("Option_Yearly");
+    public static string Option_Automatic => Get("Option_Automatic");
+    public static string Option_Month => Get("Option_Month");
+    public static string Option_Quarter => Get("Option_Quarter");
+    public static string Option_Year => Get("Option_Year");
     public static string Option_ThisMonth => Get("Option_ThisMonth");
     public static string Option_LastThreeMonths => Get("Option_LastThreeMonths");
     public static string Option_ThisYear => Get("Option_ThisYear");
