@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Money_Calendar.ViewModels;
 using Prop = Money_Calendar.Properties.Resources;
 
@@ -13,8 +14,14 @@ public partial class TransactionsView : UserControl
         InitializeComponent();
     }
 
+    /// <summary>
+    /// A double click on the row's status button marks it, and does not open it too.
+    /// </summary>
     private void Row_DoubleClick(object sender, MouseButtonEventArgs e)
     {
+        for (var d = e.OriginalSource as DependencyObject; d is not null && d != sender;
+             d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+            if (d is Button) return;
         if (((FrameworkElement)sender).DataContext is TransactionRowViewModel row)
             OpenTransaction(row);
     }
