@@ -6,13 +6,14 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Money_Calendar.Data;
 using Money_Calendar.Models;
 
 namespace Money_Calendar.Services;
 
 public static class AppUpdateService
 {
-    private const string VersionEndpoint = "https://public.updates.example/api/v5/version/money_calendar:windows";
+    private static string VersionEndpoint => AppConfig.Shared.UpdateEndpoint;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     public static Version CurrentVersion => Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0, 0);

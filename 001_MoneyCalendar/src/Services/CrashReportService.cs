@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using Money_Calendar.Data;
 using Money_Calendar.Licensing;
 using Money_Calendar.Models;
 using System.Globalization;
@@ -19,7 +20,7 @@ namespace Money_Calendar.Services;
 /// </summary>
 public static class CrashReportService
 {
-    private const string CrashEndpoint = "https://reports.example/api/v4/crashes";
+    private static string CrashEndpoint => AppConfig.Shared.CrashEndpoint;
     private const string ProductCodeName = "money_calendar:windows";
     private static readonly TimeSpan SendTimeout = TimeSpan.FromSeconds(5);
     /// <summary>

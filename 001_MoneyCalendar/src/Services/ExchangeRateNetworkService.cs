@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
+using Money_Calendar.Data;
 using Money_Calendar.Models;
 using Money_Calendar.Properties;
 using Money_Calendar.Repositories;
@@ -15,7 +16,7 @@ namespace Money_Calendar.Services;
 /// </summary>
 public static class ExchangeRateNetworkService
 {
-    private const string ApiBase = "https://api.rates.example/v1/YOUR_APP_ID";
+    private static string ApiBase => AppConfig.Shared.RatesApiBase;
     private static readonly HttpClient Http = new();
 
     public static async Task<List<ApiCurrency>> FetchApiCurrenciesAsync()
