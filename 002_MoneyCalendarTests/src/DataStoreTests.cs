@@ -69,6 +69,25 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
+    public void MovedOccurrenceKeepsItsDayWhenTheCachesAreRegenerated()
+    {
+        var rule = new DataRecurringRule
+        {
+            Title = "Gym", Type = TransactionType.Expense, AccountId = AccountRepository.LoadAccounts()[0].Id,
+            Amount = 40, StartDate = "2026-05-05", EndDate = "2026-05-31",
+        };
+        rule.Id = RecurringRepository.Insert(rule);
+        RecurringRepository.RegenerateCache(rule);
+        RecurringRepository.UpdateOccurrenceDate(rule.Id, 20260505, 20260507);
+
+        // What the program does at every start.
+        RecurringRepository.RegenerateAllCaches();
+
+        var moved = RecurringRepository.VirtualTransactionsForMonth("2026-05-01", "2026-05-31").Single();
+        Assert.Equal(new DateTime(2026, 5, 7), DateTimeOffset.FromUnixTimeSeconds(moved.DateTimeUnix).ToLocalTime().Date);
+    }
+
+    [Fact]
     public void BalancesAndConversionGoThroughTheRates()
     {
         var account = AccountRepository.LoadAccounts()[0];

@@ -102,9 +102,10 @@ namespace Money_Calendar.Repositories
 
         public static void RegenerateAllCaches()
         {
-            // Only unrecorded occurrences are dropped; rows already linked to a transaction stay,
-            // and the following INSERT OR IGNORE skips their dates so they are not duplicated.
-            SqliteDb.Shared.Execute("DELETE FROM recurring_occurrences WHERE transaction_id = 0");
+            // Only unrecorded occurrences that were not moved are dropped; rows linked to a
+            // transaction or moved to another day stay, and the following INSERT OR IGNORE skips
+            // their dates so they are not duplicated.
+            SqliteDb.Shared.Execute("DELETE FROM recurring_occurrences WHERE transaction_id = 0 AND actual_date = 0");
             InsertOccurrences(LoadAll().SelectMany(OccurrenceRows));
         }
 

@@ -128,7 +128,7 @@ public partial class CalendarDayCellViewModel : ObservableObject
                     // Rows whose account is not found are left out. Example: 10 and 5 in USD plus
                     // 3 in EUR give one USD entry of 15 and one EUR entry of 3, listed in code
                     // order and joined by spaces.
-                    byCurrency[account.CurrencyCode] = byCurrency.GetValueOrDefault(account.CurrencyCode) + row.Total;
+                    byCurrency[account.CurrencyCode] = byCurrency.GetValueOrDefault(account.CurrencyCode) + Signed(row);
                 }
             }
             SetTotal(
@@ -145,7 +145,7 @@ public partial class CalendarDayCellViewModel : ObservableObject
             // Rows with an unknown account or no rate for this date are skipped, so the sum can
             // understate the day without showing it.
             if (DataCenter.Shared.AccountById(row.Transaction.AccountId) is { } account
-                && AmountsStore.Shared.ToBase(row.Total, account.CurrencyCode, date) is { } baseAmt)
+                && AmountsStore.Shared.ToBase(Signed(row), account.CurrencyCode, date) is { } baseAmt)
             {
                 sum += baseAmt;
             }
@@ -154,7 +154,17 @@ public partial class CalendarDayCellViewModel : ObservableObject
         SetTotal(CurrencyFormat.Format(sum, baseCode), sum);
     }
 
-    private void SetTotal(string text, double? value)
+    /// <summary>
+    /// Income adds to the day and expenses take from it; a transfer only moves money.
+    /// </summary>
+    private static double Signed(TransactionRowViewModel row) => row.Transaction.Type switch
+    {
+        TransactionType.Income => row.Total,
+        TransactionType.Expense => -row.Total,
+        _ => 0,
+    };
+
+        private void SetTotal(string text, double? value)
     {
         _dayTotalValue = value;
         DayTotalText = text;
