@@ -338,6 +338,7 @@ public static class Resources
     public static string Text_EmptyPayees => Get("Text_EmptyPayees");
     public static string Text_EmptyRecurringRules => Get("Text_EmptyRecurringRules");
     public static string Text_EmptyTags => Get("Text_EmptyTags");
+    public static string Text_InUseCannotDelete => Get("Text_InUseCannotDelete");
     public static string Text_LicenseActivatedHere => Get("Text_LicenseActivatedHere");
     public static string Text_LicenseTextsLocation => Get("Text_LicenseTextsLocation");
     public static string Text_MainCurrencyDescription => Get("Text_MainCurrencyDescription");
