@@ -897,7 +897,8 @@ namespace Money_Calendar.ViewModels
                 imported++;
             }
 
-            _main.NotifyTransactionsChanged();
+            // Categories and payees may have been created, so the reference data is reloaded too.
+            _main.ReloadReferenceData();
 
             ResultText = string.Format(Properties.Resources.Text_CsvImported, imported);
             ErrorText = "";

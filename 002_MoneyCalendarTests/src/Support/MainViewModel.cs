@@ -33,7 +33,11 @@ public partial class MainViewModel : ObservableObject
 
     public void NotifyFormattingChanged() { }
 
-    public void ReloadReferenceData() => DataCenter.Shared.LoadData();
+    public void ReloadReferenceData()
+    {
+        DataCenter.Shared.LoadData();
+        NotifyTransactionsChanged();
+    }
 
     public void ReloadAfterRestore() => Reloads++;
 }
