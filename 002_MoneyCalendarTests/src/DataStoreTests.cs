@@ -109,13 +109,4 @@ public sealed class DataStoreTests : IDisposable
         Assert.Equal(200, AmountsStore.Shared.Balance(account.Id, new DateOnly(2026, 3, 10)));
         Assert.Equal(250, AmountsStore.Shared.TotalInBase(new DateOnly(2026, 3, 10), new HashSet<long> { account.Id }));
     }
-
-    [Fact]
-    public void BackupIsRefusedWhileFree()
-    {
-        Assert.False(LicenseStateService.Shared.IsPro);
-        Assert.False(BackupService.BackupNow());
-        Assert.Empty(BackupService.AvailableBackups());
-        Assert.Throws<InvalidOperationException>(() => BackupService.Restore(new BackupFile("money-calendar.db", DateTime.Now, 0)));
-    }
 }

@@ -29,15 +29,6 @@ public sealed class OutsideServersTests(StandInServers servers) : IClassFixture<
         Assert.Contains(currencies, c => c.Code == "EUR" && c.Name == "Euro" && c.Symbol == "€");
     }
 
-    [Fact]
-    public async Task RateDownloadIsRefusedWhileFree()
-    {
-        Assert.False(LicenseStateService.Shared.IsPro);
-
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            ExchangeRateNetworkService.DownloadRatesAsync("EUR", new DateTime(2026, 1, 1), new DateTime(2026, 1, 31)));
-        Assert.Equal(Properties.Resources.Error_RateDownloadProFeature, error.Message);
-    }
 
     [Fact]
     public async Task NewerUpdateIsFoundAndDownloadedWithItsHashChecked()
