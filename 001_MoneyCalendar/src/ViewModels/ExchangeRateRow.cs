@@ -10,4 +10,5 @@ public sealed class ExchangeRateRow(DataExchangeRate item)
     public DataExchangeRate Item { get; } = item;
     public string Date => Item.RateDate;
     public string RateText => Item.Rate.ToString("0.######", System.Globalization.CultureInfo.CurrentCulture);
+    public string ReverseRateText => Item.Rate > 0 ? (1 / Item.Rate).ToString("0.######", System.Globalization.CultureInfo.CurrentCulture) : "";
 }

@@ -53,14 +53,17 @@ public partial class ExportViewModel : ObservableObject
     public partial ExportFormat SelectedFormat { get; set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanExport))]
     [NotifyCanExecuteChangedFor(nameof(ExportCommand))]
     public partial long SelectedAccountId { get; set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanExport))]
     [NotifyCanExecuteChangedFor(nameof(ExportCommand))]
     public partial DateTime PeriodFrom { get; set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanExport))]
     [NotifyCanExecuteChangedFor(nameof(ExportCommand))]
     public partial DateTime PeriodTo { get; set; }
 

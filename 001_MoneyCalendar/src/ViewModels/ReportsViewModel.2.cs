@@ -30,9 +30,14 @@ public partial class ReportsViewModel : ObservableObject
         var filtered = list.ToList();
         
         AccountReportTransactions.Clear();
-        // Only the first five rows are shown. The button text carries the full filtered count.
-        foreach (var row in filtered.Take(5)) AccountReportTransactions.Add(row);
-        AccountsViewAllText = string.Format(Resources.Button_ViewAllTransactions, filtered.Count);
+        // Collapsed, only the first five rows are shown; the button text carries the full
+        // filtered count, as in the cash flow report.
+        foreach (var row in AccountsShowingAllTransactions ? filtered : filtered.Take(5)) AccountReportTransactions.Add(row);
+        AccountsViewAllText = filtered.Count > 5
+            ? AccountsShowingAllTransactions
+                ? Resources.Button_ShowFirstTransactions
+                : string.Format(Resources.Button_ViewAllTransactions, filtered.Count)
+            : string.Format(Resources.Text_TransactionCount, filtered.Count);
     }
 
     [RelayCommand]

@@ -30,6 +30,8 @@ public partial class ReportsViewModel : ObservableObject
         else if (e.PropertyName is nameof(MainViewModel.TransactionsVersion)
             or nameof(MainViewModel.SelectedAccountIds))
         {
+            // Reloading the reference data replaces DataCenter's currency list.
+            OnPropertyChanged(nameof(ReportCurrencies));
             RecomputeAll();
         }
         else if (e.PropertyName == nameof(MainViewModel.IsPro))

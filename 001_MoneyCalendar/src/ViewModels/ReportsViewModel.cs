@@ -49,6 +49,7 @@ namespace Money_Calendar.ViewModels
         [ObservableProperty] private ForecastEventFilterKind selectedForecastEventFilter;
         [ObservableProperty] private bool forecastHasMessage;
         [ObservableProperty] private bool forecastShowingAllEvents;
+        [ObservableProperty] private bool accountsShowingAllTransactions;
 
         // MARK: - Accounts report commands
 
@@ -56,6 +57,12 @@ namespace Money_Calendar.ViewModels
         private void PreviousAccountsPeriod() => ShiftAccountsPeriod(-1);
         [RelayCommand]
         private void NextAccountsPeriod() => ShiftAccountsPeriod(1);
+        [RelayCommand]
+        private void ToggleAllAccountTransactions()
+        {
+            AccountsShowingAllTransactions = !AccountsShowingAllTransactions;
+            PublishAccountTransactions();
+        }
         [RelayCommand]
         private void TodayAccountsPeriod()
         {
@@ -83,12 +90,11 @@ namespace Money_Calendar.ViewModels
                 AccountsReportPeriodKind.Year => 12,
                 _ => 1
             };
-            _main.Month += direction * step;
-            // Normalises the month back into 1–12 and carries the overflow into the year. For
-            // example, month 2 shifted back by a quarter gives -1, which becomes 11 of the
-            // previous year. A loop rather than a single if also handles steps of 12 and more.
-            while (_main.Month < 1) { _main.Month += 12; _main.Year -= 1; }
-            while (_main.Month > 12) { _main.Month -= 12; _main.Year += 1; }
+            // Moved as a date, so the main month never leaves 1–12 on the way: February shifted
+            // back by a quarter gives November of the previous year.
+            var next = new DateTime(_main.Year, _main.Month, 1).AddMonths(direction * step);
+            _main.Year = next.Year;
+            _main.Month = next.Month;
         }
 
         private void RecomputeAccountsReport()
