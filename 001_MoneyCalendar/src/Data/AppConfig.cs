@@ -4,8 +4,6 @@ using System.Text.Json;
 
 namespace Money_Calendar.Data {
     public sealed class AppConfig {
-        public static AppConfig Shared { get; } = Load();
-
         ///  Empty or null = use AppData\MoneyCalendar
         public string? DatabaseFolderOverride { get; set; } = null;
 
@@ -33,6 +31,9 @@ namespace Money_Calendar.Data {
 
         private static readonly string ConfigPath = Path.Combine(ConfigFolder, "config.json");
         private static readonly string DefaultDatabaseFolder = ConfigFolder;
+
+        // Declared after the paths it reads: static fields are set in the order they are written.
+        public static AppConfig Shared { get; } = Load();
 
         private static AppConfig Load() {
             try {

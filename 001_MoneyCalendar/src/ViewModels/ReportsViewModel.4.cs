@@ -30,8 +30,13 @@ public partial class ReportsViewModel : ObservableObject
         else if (e.PropertyName is nameof(MainViewModel.TransactionsVersion)
             or nameof(MainViewModel.SelectedAccountIds))
         {
-            // Reloading the reference data replaces DataCenter's currency list.
+            // Reloading the reference data replaces DataCenter's currency list. The picker drops its
+            // choice with the old list, so the code is put back without regenerating.
+            var code = SelectedReportCurrencyCode;
             OnPropertyChanged(nameof(ReportCurrencies));
+            _settingReportCurrency = true;
+            SelectedReportCurrencyCode = code;
+            _settingReportCurrency = false;
             RecomputeAll();
         }
         else if (e.PropertyName == nameof(MainViewModel.IsPro))
