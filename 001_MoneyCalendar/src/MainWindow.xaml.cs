@@ -57,6 +57,7 @@ public partial class MainWindow : Window
         {
             MessageBox.Show(this, $"{Prop.Text_UpdateInstallFailed}\n\n{ex.Message}", Prop.Title_MoneyCalendarUpdate,
                 MessageBoxButton.OK, MessageBoxImage.Error);
+            UpdateText.Text = string.Format(Prop.Text_UpdateVersion, update.Version);
             UpdateButton.IsEnabled = true;
             UpdateProgress.Visibility = Visibility.Collapsed;
         }
