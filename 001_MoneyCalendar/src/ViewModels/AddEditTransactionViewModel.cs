@@ -99,11 +99,11 @@ namespace Money_Calendar.ViewModels
         [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
         private string amountToText = "";
         /// <summary>
-        /// Typing the target amount recomputes the rate instead of the source amount.
-        /// RecalcAmountTo leaves the target untouched when the text it would write is unchanged, so
-        /// the two handlers do not feed each other endlessly.
+        /// Typing the target amount recomputes the rate instead of the source amount. A target
+        /// amount that RecalcAmountTo writes itself leaves the rate as it is.
         /// </summary>
-        partial void OnAmountToTextChanged(string value) => RecalcRateFromAmounts();
+        partial void OnAmountToTextChanged(string value) { if (!_recalculatingAmountTo) RecalcRateFromAmounts(); }
+        private bool _recalculatingAmountTo;
 
         [ObservableProperty]
         private string exchangeRateText = "";
@@ -376,7 +376,9 @@ namespace Money_Calendar.ViewModels
             // missing or non-positive.
             if (rate <= 0 || TransferAmountFrom <= 0) return;
 
-            AmountToText = (TransferAmountFrom * rate).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+            _recalculatingAmountTo = true;
+            try { AmountToText = (TransferAmountFrom * rate).ToString("F2", System.Globalization.CultureInfo.InvariantCulture); }
+            finally { _recalculatingAmountTo = false; }
         }
 
         private void RecalcRateFromAmounts()

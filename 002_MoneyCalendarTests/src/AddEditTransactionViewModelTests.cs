@@ -1,0 +1,38 @@
+using Money_Calendar.Models;
+using Money_Calendar.Repositories;
+using Money_Calendar.Services;
+using Money_Calendar.ViewModels;
+
+namespace Money_Calendar.Tests;
+
+[Collection(TestDatabase.Collection)]
+public sealed class AddEditTransactionViewModelTests : IDisposable
+{
+    private readonly TestDatabase _db = new();
+
+    public void Dispose() => _db.Dispose();
+
+    [Fact]
+    public void TransferBetweenCurrenciesSavesTheAmountReceivedAtTheStoredRate()
+    {
+        var from = AccountRepository.Insert(new DataAccount { Name = "Bank Card USD", CurrencyCode = "USD" });
+        var to = AccountRepository.Insert(new DataAccount { Name = "Euro card", CurrencyCode = "EUR" });
+        ExchangeRateRepository.Upsert(new DataExchangeRate { RateDate = CalendarHelper.ToIsoDate(DateTime.Today), CurrencyCode = "EUR", Rate = 1.08 });
+        new MainViewModel().ReloadReferenceData();
+        var today = DateTime.Today;
+
+        var vm = new AddEditTransactionViewModel(today.Year, today.Month, today.Day);
+        vm.LoadData();
+        vm.TrsType = TransactionType.Transfer;
+        vm.Title = "To savings";
+        vm.SelectedAccountId = from;
+        vm.SelectedAccountToId = to;
+        foreach (var typed in new[] { "1", "10", "100", "1000" })
+            vm.AmountText = typed;
+        Assert.Equal("0.92593", vm.ExchangeRateText);
+        vm.SaveCommand.Execute(null);
+
+        var saved = TransactionRepository.LoadTransactions().Single();
+        Assert.Equal((1000, 925.93), (saved.Amount, saved.AmountTo));
+    }
+}
