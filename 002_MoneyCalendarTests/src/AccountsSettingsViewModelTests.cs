@@ -32,4 +32,24 @@ public sealed class AccountsSettingsViewModelTests : IDisposable
 
         Assert.NotNull(AccountRepository.ById(saved.Id));
     }
+
+    [Fact]
+    public void ASecondAccountOfTheSameNameIgnoringCaseCannotBeSavedButARenameInAnotherCaseCan()
+    {
+        var vm = new AccountsSettingsViewModel();
+        vm.StartAddingCommand.Execute(null);
+        vm.FName = "Savings";
+        vm.SaveCommand.Execute(null);
+
+        vm.StartAddingCommand.Execute(null);
+        vm.FName = "savings";
+        Assert.False(vm.SaveCommand.CanExecute(null));
+        vm.SaveCommand.Execute(null);
+        Assert.Equal(["Savings"], AccountRepository.LoadAccounts().Where(a => a.Name.Equals("savings", StringComparison.OrdinalIgnoreCase)).Select(a => a.Name));
+
+        vm.SelectedItem = vm.Items.Single(a => a.Name == "Savings");
+        vm.FName = "SAVINGS";
+        vm.SaveCommand.Execute(null);
+        Assert.Contains(AccountRepository.LoadAccounts(), a => a.Name == "SAVINGS");
+    }
 }

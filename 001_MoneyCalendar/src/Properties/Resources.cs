@@ -492,6 +492,7 @@ public static class Resources
     public static string Option_AllTime => Get("Option_AllTime");
     public static string Option_NoCategory => Get("Option_NoCategory");
     public static string Text_CategoryNameExists => Get("Text_CategoryNameExists");
+    public static string Text_AccountNameExists => Get("Text_AccountNameExists");
     public static string Text_RestoredFrom => Get("Text_RestoredFrom");
     public static string Error_RestoreFailed => Get("Error_RestoreFailed");
     public static string Text_DataResetNoBackup => Get("Text_DataResetNoBackup");

@@ -45,7 +45,8 @@ public partial class AccountsSettingsViewModel : ObservableObject
     public string FormTitle => IsAdding
         ? Properties.Resources.Title_NewAccount
         : (SelectedItem?.Name ?? "");
-    public bool CanSave => !string.IsNullOrWhiteSpace(FName) && !string.IsNullOrWhiteSpace(FCurrencyCode);
+    public bool HasNameError => !string.IsNullOrEmpty(NameError);
+    public bool CanSave => !string.IsNullOrWhiteSpace(FName) && !string.IsNullOrWhiteSpace(FCurrencyCode) && !HasNameError;
     public bool CanDelete => SelectedItem != null && !IsSelectedInUse;
 
     public AccountsSettingsViewModel()
@@ -59,11 +60,29 @@ public partial class AccountsSettingsViewModel : ObservableObject
         Items.Clear();
         foreach (var item in AccountRepository.LoadAccounts())
             Items.Add(item);
+        ValidateName();
+    }
+
+    /// <summary>
+    /// Account names are unique ignoring case (CSV import maps accounts by name); the account being
+    /// edited may keep its own name in another case.
+    /// </summary>
+    private void ValidateName()
+    {
+        var currentId = IsAdding ? (long?)null : SelectedItem?.Id;
+        var dup = Items.Any(a => a.Id != currentId && string.Equals(a.Name, FName.Trim(), StringComparison.OrdinalIgnoreCase));
+        NameError = dup ? Properties.Resources.Text_AccountNameExists : "";
     }
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
     public partial string FName { get; set; } = "";
+    partial void OnFNameChanged(string value) => ValidateName();
+
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
+    [NotifyPropertyChangedFor(nameof(HasNameError))]
+    public partial string NameError { get; set; } = "";
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
@@ -171,6 +190,7 @@ public partial class AccountsSettingsViewModel : ObservableObject
         FCurrencyCode = value.CurrencyCode;
         FIcon = value.Icon;
         FAccountType = value.AccountType;
+        ValidateName();
     }
 
     partial void OnIsAddingChanged(bool value)
