@@ -1,5 +1,6 @@
 using System.Windows;
 using Prop = Money_Calendar.Properties.Resources;
+using Money_Calendar.Data;
 using Money_Calendar.Services;
 using Money_Calendar.ViewModels;
 using Money_Calendar.Views;
@@ -24,6 +25,18 @@ public partial class MainWindow : Window
 
     private void ImportCsv_Click(object sender, RoutedEventArgs e) =>
         new CsvImportWindow(_main) { Owner = this }.ShowDialog();
+
+    /// <summary>
+    /// Adds the sample accounts, rules and transactions, then reloads everything as after a restore.
+    /// </summary>
+    private void SampleData_Click(object sender, RoutedEventArgs e)
+    {
+        if (MessageBox.Show(this, Prop.Question_SampleData, Prop.AppName,
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+        SampleDataSeeder.Generate();
+        _main.ReloadAfterRestore();
+    }
 
     private void Settings_Click(object sender, RoutedEventArgs e) =>
         new SettingsWindow(_main) { Owner = this }.ShowDialog();
