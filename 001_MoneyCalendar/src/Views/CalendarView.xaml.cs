@@ -9,6 +9,8 @@ namespace Money_Calendar.Views;
 public partial class CalendarView : UserControl
 {
     private Point _dragStart;
+    // The running drag's own mouse moves reach Row_MouseMove too; they must not start another.
+    private bool _dragging;
 
     public CalendarView()
     {
@@ -23,7 +25,7 @@ public partial class CalendarView : UserControl
     /// </summary>
     private void Row_MouseMove(object sender, MouseEventArgs e)
     {
-        if (e.LeftButton != MouseButtonState.Pressed
+        if (_dragging || e.LeftButton != MouseButtonState.Pressed
             || sender is not FrameworkElement { DataContext: TransactionRowViewModel row } element)
             return;
         var offset = e.GetPosition(this) - _dragStart;
@@ -40,8 +42,13 @@ public partial class CalendarView : UserControl
             OccurrenceDate = t.OccurrenceDate,
             Source = t,
         };
-        DragDrop.DoDragDrop(element, new DataObject(TransactionDragPayload.DataFormat, payload),
-            DragDropEffects.Move | DragDropEffects.Copy);
+        _dragging = true;
+        try
+        {
+            DragDrop.DoDragDrop(element, new DataObject(TransactionDragPayload.DataFormat, payload),
+                DragDropEffects.Move | DragDropEffects.Copy);
+        }
+        finally { _dragging = false; }
     }
 
     private static bool IsCopy(DragEventArgs e) => (e.KeyStates & DragDropKeyStates.ControlKey) != 0;
