@@ -35,4 +35,28 @@ public sealed class AddEditTransactionViewModelTests : IDisposable
         var saved = TransactionRepository.LoadTransactions().Single();
         Assert.Equal((1000, 925.93), (saved.Amount, saved.AmountTo));
     }
+
+    [Fact]
+    public void ExpenseEditedIntoATransferKeepsNoCategoryItems()
+    {
+        var accounts = AccountRepository.LoadAccounts();
+        var today = DateTime.Today;
+        var vm = new AddEditTransactionViewModel(today.Year, today.Month, today.Day);
+        vm.LoadData();
+        vm.Title = "Groceries";
+        vm.SelectedAccountId = accounts[0].Id;
+        vm.SelectedCategoryId = vm.FilteredCategories[0].Id;
+        vm.AmountText = "40";
+        vm.SaveCommand.Execute(null);
+        var expense = TransactionRepository.LoadTransactionById(TransactionRepository.LoadTransactions().Single().Id)!;
+
+        var edit = new AddEditTransactionViewModel(today.Year, today.Month, today.Day, expense);
+        edit.LoadData();
+        edit.TrsType = TransactionType.Transfer;
+        edit.SelectedAccountToId = accounts[1].Id;
+        edit.SaveCommand.Execute(null);
+
+        Assert.Equal(TransactionType.Transfer, TransactionRepository.LoadTransactionById(expense.Id)!.Type);
+        Assert.Empty(TransactionRepository.LoadTrsItems(expense.Id));
+    }
 }

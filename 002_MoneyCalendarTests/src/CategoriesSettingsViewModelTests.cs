@@ -31,4 +31,22 @@ public sealed class CategoriesSettingsViewModelTests : IDisposable
         Assert.True(vm.IsSelectedInUse);
         Assert.Contains(CategoryRepository.LoadCategories(), c => c.Id == used.Id);
     }
+
+    [Fact]
+    public void ParentChoicesLeaveOutTheEditedCategoryAndARootWithChildrenGetsNone()
+    {
+        var vm = new CategoriesSettingsViewModel(new MainViewModel());
+        var roots = vm.Items.Where(r => !r.IsChild && r.Category.Type == (long)TransactionType.Expense).Select(r => r.Category).ToList();
+        vm.StartAddingCommand.Execute(null);
+        vm.FName = "Pizza";
+        vm.FParentId = roots[0].Id;
+        vm.SaveCommand.Execute(null);
+
+        vm.SelectedItem = vm.Items.Single(r => r.Category.Id == roots[1].Id);
+        Assert.DoesNotContain(vm.ParentOptions, o => o.Id == roots[1].Id);
+        Assert.Contains(vm.ParentOptions, o => o.Id == roots[0].Id);
+
+        vm.SelectedItem = vm.Items.Single(r => r.Category.Id == roots[0].Id);
+        Assert.Equal([0L], vm.ParentOptions.Select(o => o.Id));
+    }
 }

@@ -25,6 +25,24 @@ public sealed class CsvServiceTests
     }
 
     [Fact]
+    public void FileSavedWithAByteOrderMarkKeepsItsFirstColumn()
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, "Date,Title,Amount\n2026-07-01,Lunch,12\n", new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        try
+        {
+            foreach (var encoding in new[] { "Auto", "UTF-8" })
+            {
+                var table = CsvService.ReadTable(CsvService.ReadFileText(path, encoding), ',');
+                var template = new CsvImportTemplate { Columns = CsvService.GuessColumns(table.Header) };
+
+                Assert.Equal(new DateTime(2026, 7, 1), CsvService.MapRows(table, template)[0].Date);
+            }
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void RowWithoutUsableDateOrAmountCarriesItsError()
     {
         var table = CsvService.ReadTable("Date,Title,Amount\nyesterday,Lunch,12\n2026-07-01,Lunch,twelve\n", ',');

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Money_Calendar.Data;
 using Money_Calendar.Models;
 using Money_Calendar.Repositories;
@@ -25,6 +26,21 @@ public sealed class DataStoreTests : IDisposable
         SqliteDb.Shared.Disconnect();
         SqliteDb.Shared.Connect();
         Assert.Equal(2, AccountRepository.LoadAccounts().Count);
+    }
+
+    [Fact]
+    public void RegionCurrencyOutsideTheSeededOnesIsSeededWithTheAccounts()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+        try
+        {
+            using var db = new TestDatabase();
+
+            Assert.Equal("RUB", DataSettings.Shared.BaseCurrencyCode);
+            Assert.Contains(CurrencyRepository.LoadCurrencies(), c => c.Code == "RUB");
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
@@ -108,5 +124,19 @@ public sealed class DataStoreTests : IDisposable
         Assert.Equal(0, AmountsStore.Shared.Balance(account.Id, new DateOnly(2026, 3, 9)));
         Assert.Equal(200, AmountsStore.Shared.Balance(account.Id, new DateOnly(2026, 3, 10)));
         Assert.Equal(250, AmountsStore.Shared.TotalInBase(new DateOnly(2026, 3, 10), new HashSet<long> { account.Id }));
+    }
+
+    [Fact]
+    public void RatesPastTheWindowKeepTheirOwnDays()
+    {
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        foreach (var (day, rate) in new[] { (today, 1.1), (today.AddMonths(14), 1.2), (today.AddMonths(16), 1.1) })
+            ExchangeRateRepository.Upsert(new DataExchangeRate { RateDate = day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), CurrencyCode = "EUR", Rate = rate });
+        DataCenter.Shared.LoadData();
+        AmountsStore.Shared.Rebuild();
+
+        // The window ends a year after today, so this lookup extends it over the two later rates.
+        Assert.Equal(1.1, AmountsStore.Shared.Rate("EUR", today.AddMonths(17)));
+        Assert.Equal(1.2, AmountsStore.Shared.Rate("EUR", today.AddMonths(15)));
     }
 }

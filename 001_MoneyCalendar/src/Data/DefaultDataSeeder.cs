@@ -105,6 +105,16 @@ public static class DefaultDataSeeder
         // The code is looked up once so both accounts and the base-currency setting get the same
         // value.
         var currency = CurrentRegionCurrencyCode();
+        // A region currency outside the five seeded ones is added too, so the accounts and the
+        // base currency refer to a row of the currencies table. Only a region gives a code other
+        // than the "USD" fallback, so the region can be read again for its name and symbol.
+        if (Array.TrueForAll(Currencies, c => c.Code != currency))
+        {
+            var region = new RegionInfo(CultureInfo.CurrentCulture.Name);
+            SqliteDb.Shared.Execute(
+                "INSERT INTO currencies (code, name, symbol) VALUES (?, ?, ?)",
+                currency, region.CurrencyEnglishName, region.CurrencySymbol);
+        }
 
         // Build the two starter rows directly.
         (string Name, string Icon, long AccountType)[] accounts =

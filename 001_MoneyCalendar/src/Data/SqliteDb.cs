@@ -36,9 +36,15 @@ public sealed class SqliteDb {
     var c = new SqliteConnection("Data Source=" + DbPath);
     c.Open();
 
-    using (var cmd = c.CreateCommand()) {
-      cmd.CommandText = "PRAGMA journal_mode = DELETE";
-      cmd.ExecuteNonQuery();
+    try {
+      using (var cmd = c.CreateCommand()) {
+        cmd.CommandText = "PRAGMA journal_mode = DELETE";
+        cmd.ExecuteNonQuery();
+      }
+    } catch {
+      // The connection is not stored yet, so Disconnect could not release the file.
+      c.Dispose();
+      throw;
     }
 
     // The field is set before EnsureTables because every query reads Connection, which throws

@@ -611,6 +611,7 @@ public static class Resources
     public static string Text_IncompleteTotalsMissingRates => Get("Text_IncompleteTotalsMissingRates");
     public static string Error_BackupProFeature => Get("Error_BackupProFeature");
     public static string Error_BackupFileNotFound => Get("Error_BackupFileNotFound");
+    public static string Error_BackupSnapshotFailed => Get("Error_BackupSnapshotFailed");
     public static string Error_ImportProFeature => Get("Error_ImportProFeature");
     public static string Error_RateDownloadProFeature => Get("Error_RateDownloadProFeature");
     public static string Error_ApiError => Get("Error_ApiError");

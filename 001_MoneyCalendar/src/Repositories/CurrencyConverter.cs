@@ -17,7 +17,7 @@ public static class CurrencyConverter
 
         double? numerator = ExchangeRateRepository.EffectiveRate(currencyCode, date);
         double? denominator = ExchangeRateRepository.EffectiveRate(baseCode, date);
-        if (numerator is null || denominator is null or <= 0) return null;
+        if (numerator is null or <= 0 || denominator is null or <= 0) return null;
 
         return amount * numerator.Value / denominator.Value;
     }

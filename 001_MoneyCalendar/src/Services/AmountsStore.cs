@@ -412,8 +412,9 @@ public sealed class AmountsStore
             ApplyIncremental(transaction.DateTimeUnix, transaction.Type, transaction.AccountId, transaction.AccountToId, transaction.Amount, transaction.AmountTo);
         }
         // Extended rate arrays carry the last rate forward. Only rates dated after the old end are
-        // applied, and each one overrides that carried value from its own day onward.
-        foreach (DataExchangeRate rate in DataCenter.Shared.ExchangeRates)
+        // applied, in date order as in BuildRates (DataCenter holds them newest first), and each
+        // one overrides that carried value from its own day onward.
+        foreach (DataExchangeRate rate in DataCenter.Shared.ExchangeRates.OrderBy(r => r.RateDate, StringComparer.Ordinal))
         {
             if (TryParseRateDate(rate.RateDate, out DateOnly rateDay) && rateDay > previousEnd)
             {

@@ -120,9 +120,9 @@ public static class BackupService
         if (!FeatureAccessService.Shared.CanUse(ProFeature.Backup)) throw new InvalidOperationException(Properties.Resources.Error_BackupProFeature);
         string source = Path.Combine(BackupFolderPath, backup.FileName);
         if (!File.Exists(source)) throw new FileNotFoundException(Properties.Resources.Error_BackupFileNotFound, source);
-        // The snapshot is taken while the database is still connected, and its result is not
-        // checked before the restore goes ahead.
-        MakeBackup();
+        // The snapshot is taken while the database is still connected. When an existing database
+        // cannot be copied, the restore stops before anything is deleted.
+        if (MakeBackup() is null && File.Exists(DbPath)) throw new IOException(Properties.Resources.Error_BackupSnapshotFailed);
         // The connection is closed first so the database file is released before it is deleted and
         // replaced.
         SqliteDb.Shared.Disconnect();

@@ -370,7 +370,10 @@ public static class BudgetImportService
             LegacyTypeDebit => TransactionType.Income,
             LegacyTypeCredit => TransactionType.Expense,
             LegacyTypeTransfer => TransactionType.Transfer,
-            LegacyTypeStartup => legacyCategoryTypes.GetValueOrDefault(source.CategoryId) == LegacyCategoryIncome ? TransactionType.Income : TransactionType.Expense,
+            // An opening balance without a known category takes its direction from its sign.
+            LegacyTypeStartup => legacyCategoryTypes.TryGetValue(source.CategoryId, out long categoryType)
+                ? categoryType == LegacyCategoryIncome ? TransactionType.Income : TransactionType.Expense
+                : source.Amount < 0 ? TransactionType.Expense : TransactionType.Income,
             _ => TransactionType.Expense
         };
 

@@ -53,7 +53,14 @@ public static class CrashReportService
 
     private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
-        SendAsync(Build(e.Exception, "dispatcher"));
+        try
+        {
+            SendAsync(Build(e.Exception, "dispatcher"));
+        }
+        catch
+        {
+            // A report that cannot be built must not keep the error from being marked handled.
+        }
         // Marks the exception handled so WPF keeps the app running after a dispatcher error.
         e.Handled = true;
     }
@@ -76,15 +83,22 @@ public static class CrashReportService
     private static void OnUnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
     {
         // Each flattened inner exception becomes its own report.
-        foreach (Exception inner in e.Exception.Flatten().InnerExceptions)
-            SendAsync(Build(inner, "task"));
+        try
+        {
+            foreach (Exception inner in e.Exception.Flatten().InnerExceptions)
+                SendAsync(Build(inner, "task"));
+        }
+        catch
+        {
+            // A report that cannot be built must not keep the error from being marked observed.
+        }
         // Marked observed so the unobserved exception does not escalate further.
         e.SetObserved();
     }
 
     /// <summary>
     /// Called on the failing thread, so a throw from the license lookup or registry read propagates
-    /// to the handler.
+    /// to the handler, which catches it.
     /// </summary>
     private static CrashReport Build(Exception exception, string source) => new()
     {
@@ -107,7 +121,7 @@ public static class CrashReportService
                 Encoding.UTF8,
                 "application/json");
 
-            await Http.PostAsync(CrashEndpoint, content);
+            using HttpResponseMessage response = await Http.PostAsync(CrashEndpoint, content);
         }
         catch
         {

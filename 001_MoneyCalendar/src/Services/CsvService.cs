@@ -50,9 +50,9 @@ public static class CsvService
         switch (encodingName)
         {
             case "UTF-8":
-                // No BOM handling: a leading UTF-8 BOM survives as U+FEFF and sticks to the first
-                // header name, so that column will not match an alias.
-                return new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetString(bytes);
+                // A leading UTF-8 BOM decodes to U+FEFF, which is dropped so it does not stick to
+                // the first header name.
+                return new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetString(bytes).TrimStart('\uFEFF');
             case "Windows-1251":
                 return CodePage(1251).GetString(bytes);
             case "Latin1":
@@ -64,7 +64,7 @@ public static class CsvService
                 try
                 {
                     return new UTF8Encoding(encoderShouldEmitUTF8Identifier: false,
-                        throwOnInvalidBytes: true).GetString(bytes);
+                        throwOnInvalidBytes: true).GetString(bytes).TrimStart('\uFEFF');
                 }
                 catch (DecoderFallbackException)
                 {

@@ -433,6 +433,9 @@ namespace Money_Calendar.ViewModels
                         AmountTo    = TransferAmountTo,
                         RecurringRuleId = t.RecurringRuleId
                     });
+                    // Transfers store no TrsItems rows, so the items of an expense or income
+                    // turned into a transfer are dropped.
+                    TransactionRepository.DeleteTrsItems(t.Id);
                 }
                 else
                 {

@@ -75,8 +75,11 @@ public partial class CategoriesSettingsViewModel : ObservableObject
     private void RebuildParentOptions()
     {
         // Only roots of the form's type can be parents, so nesting never goes deeper than two
-        // levels; id 0 ("-") means no parent.
-        var roots = _all.Where(c => c.ParentId == 0 && c.Type == (int)FType);
+        // levels; id 0 ("-") means no parent. The edited category is never its own parent, and
+        // one that has children can only stay a root.
+        var editedId = IsAdding ? 0 : SelectedItem?.Category.Id ?? 0;
+        bool editedHasChildren = editedId != 0 && _all.Any(c => c.ParentId == editedId);
+        var roots = _all.Where(c => c.ParentId == 0 && c.Type == (int)FType && c.Id != editedId && !editedHasChildren);
         ParentOptions = new List<CategoryPickerItem> { new(0, "-") }
                       .Concat(roots.Select(r => new CategoryPickerItem(r.Id, r.Name)))
                       .ToList();
@@ -205,6 +208,8 @@ public partial class CategoriesSettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(FormTitle));
         IsSelectedInUse = value != null && CategoryRepository.IsInUse(value.Category.Id);
         DeleteCommand.NotifyCanExecuteChanged();
+        // The parent options leave out the selected category, so they follow the selection.
+        RebuildParentOptions();
 
         if (value == null)
         {

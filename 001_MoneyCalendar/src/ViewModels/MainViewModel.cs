@@ -137,14 +137,13 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// After the user restores a backup, reload settings and data so the UI
-    /// reflects the newly restored database without restarting.
+    /// reflects the newly restored database without restarting; selected accounts
+    /// the restored file lacks are dropped as after any account change.
     public void ReloadAfterRestore()
     {
-        DataSettings.Shared.LoadSettings();
-        DataCenter.Shared.LoadData();
         RecurringRepository.RegenerateAllCaches();
         TransactionRepository.MarkMissedTransactions();
-        NotifyTransactionsChanged();
+        ReloadReferenceData();
     }
 
     /// Reload settings and reference data, drop selections of accounts that

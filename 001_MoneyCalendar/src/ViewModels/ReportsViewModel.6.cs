@@ -107,8 +107,8 @@ public partial class ReportsViewModel : ObservableObject
 
         // A transaction split into several items matching this row is merged into one entry,
         // summed both in the account currency and in the report currency, and entries are listed
-        // oldest first.
-        var transactionGroups = currentLines.GroupBy(x => x.Transaction.Id).OrderBy(g => g.First().Transaction.DateTimeUnix).ToList();
+        // newest first, so the collapsed list shows the five most recent.
+        var transactionGroups = currentLines.GroupBy(x => x.Transaction.Id).OrderByDescending(g => g.First().Transaction.DateTimeUnix).ToList();
         foreach (var group in transactionGroups)
         {
             var first = group.First();

@@ -228,7 +228,9 @@ namespace Money_Calendar.ViewModels
             foreach (var transaction in transactions)
             {
                 bool incoming = transaction.Type == TransactionType.Transfer && transaction.AccountToId == account.Id;
-                double amount = transaction.Type switch { TransactionType.Income => transaction.Amount, TransactionType.Expense => -transaction.Amount, _ => incoming ? transaction.AmountTo : -transaction.Amount };
+                // A transfer from the account to itself both takes the amount out and puts AmountTo
+                // back.
+                double amount = transaction.Type switch { TransactionType.Income => transaction.Amount, TransactionType.Expense => -transaction.Amount, _ => (incoming ? transaction.AmountTo : 0) - (transaction.AccountId == account.Id ? transaction.Amount : 0) };
                 // Keyed by day, the dictionary keeps only the balance after the last transaction
                 // of that day.
                 running += amount; var date = TransactionDate(transaction); daily[date] = running;
@@ -258,8 +260,8 @@ namespace Money_Calendar.ViewModels
             AccountsSummaryLargestIncome = CurrencyFormat.Format(transactions.Where(t => t.Type == TransactionType.Income).Select(t => t.Amount).DefaultIfEmpty(0).Max(), account.CurrencyCode);
             AccountsSummaryLargestExpense = CurrencyFormat.Format(transactions.Where(t => t.Type == TransactionType.Expense).Select(t => t.Amount).DefaultIfEmpty(0).Max(), account.CurrencyCode);
             // Net transfers count incoming amounts as positive in the target currency and outgoing
-            // amounts as negative.
-            AccountsSummaryTransactions = transactions.Count.ToString(); AccountsSummaryNetTransfers = CurrencyFormat.Format(transactions.Where(t => t.Type == TransactionType.Transfer).Sum(t => t.AccountToId == account.Id ? t.AmountTo : -t.Amount), account.CurrencyCode);
+            // amounts as negative; a transfer to the same account counts both.
+            AccountsSummaryTransactions = transactions.Count.ToString(); AccountsSummaryNetTransfers = CurrencyFormat.Format(transactions.Where(t => t.Type == TransactionType.Transfer).Sum(t => (t.AccountToId == account.Id ? t.AmountTo : 0) - (t.AccountId == account.Id ? t.Amount : 0)), account.CurrencyCode);
             PublishAccountTransactions();
         }
     }
