@@ -61,8 +61,8 @@ public partial class ReportsViewModel : ObservableObject
 		}
 		// A null selection means all accounts. An empty set selects none and hits the "select an
 		// account" message below.
-		List<DataAccount> list = (_main.SelectedAccountIds == null) ? DataCenter.Shared.Accounts.ToList() : DataCenter.Shared.Accounts.Where(state.IsSelectedAccount).ToList();
-		state.selectedIds = list.Select(a => a.Id).ToHashSet();
+		List<DataAccount> accounts = (_main.SelectedAccountIds == null) ? DataCenter.Shared.Accounts.ToList() : DataCenter.Shared.Accounts.Where(state.IsSelectedAccount).ToList();
+		state.selectedIds = accounts.Select(a => a.Id).ToHashSet();
 		IReadOnlySet<long> selection = _main.SelectedAccountIds;
 		ForecastAccountsText = (selection == null) ? Resources.Text_AllAccounts : ((selection.Count == 0) ? Resources.Text_NoAccounts : string.Format(Resources.Text_AccountsCount, selection.Count));
 		ForecastAccounts.Clear();
@@ -72,7 +72,7 @@ public partial class ReportsViewModel : ObservableObject
 		// visible list from it.
 		_allForecastEvents = new List<ForecastEventEntry>();
 		ForecastShowingAllEvents = false;
-		if (list.Count == 0)
+		if (accounts.Count == 0)
 		{
 			ForecastMessage = Resources.Text_ForecastSelectAccount;
 			ForecastHasMessage = true;
@@ -88,7 +88,7 @@ public partial class ReportsViewModel : ObservableObject
 		}
 		List<DataTransaction> all = TransactionRepository.LoadTransactions();
 		state.todayEnd = CalendarHelper.UnixTimeDayFinish(state.today.Year, state.today.Month, state.today.Day);
-		state.balances = list.ToDictionary(a => a.Id, _ => 0.0);
+		state.balances = accounts.ToDictionary(a => a.Id, _ => 0.0);
 		foreach (DataTransaction transaction in all.Where(state.IsCompletedUpToToday))
 		{
 			ApplyForecastTransaction(transaction, state.balances, state.selectedIds);
@@ -96,25 +96,25 @@ public partial class ReportsViewModel : ObservableObject
 		// Snapshot of the balances through the end of today, taken before any forecast transaction
 		// is applied. It feeds the "current" figures and the 10% Low threshold below.
 		Dictionary<long, double> current = new Dictionary<long, double>(state.balances);
-		List<DataTransaction> list2 = all.Where(state.IsInForecast).ToList();
+		List<DataTransaction> forecastTransactions = all.Where(state.IsInForecast).ToList();
 		if (ForecastIncludeRecurring)
 		{
-			list2.AddRange(RecurringRepository.VirtualTransactionsRange(DayKey(state.today), DayKey(state.end)).Where(state.IsSelectedTransaction));
+			forecastTransactions.AddRange(RecurringRepository.VirtualTransactionsRange(DayKey(state.today), DayKey(state.end)).Where(state.IsSelectedTransaction));
 		}
 		// Ordering by effective day, then timestamp, then Id gives a stable order for same-day
 		// transactions, so the running balances on the events list come out the same on every run.
-		List<(DataTransaction Tx, DateOnly Day)> expanded = list2.Select(state.PairWithEffectiveDate)
-			.OrderBy(x => x.Item2)
-			.ThenBy(x => x.Item1.DateTimeUnix)
-			.ThenBy(x => x.Item1.Id)
+		List<(DataTransaction Tx, DateOnly Day)> expanded = forecastTransactions.Select(state.PairWithEffectiveDate)
+			.OrderBy(x => x.Day)
+			.ThenBy(x => x.Tx.DateTimeUnix)
+			.ThenBy(x => x.Tx.Id)
 			.ToList();
-		Dictionary<DateOnly, List<(DataTransaction Tx, DateOnly Day)>> occ = expanded.GroupBy(x => x.Day).ToDictionary(g => g.Key, g => g.ToList());
+		Dictionary<DateOnly, List<(DataTransaction Tx, DateOnly Day)>> occurrencesByDay = expanded.GroupBy(x => x.Day).ToDictionary(g => g.Key, g => g.ToList());
 		// Currency codes are collected case-insensitively, so "usd" and "USD" are reported only
 		// once.
 		HashSet<string> missing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		// Each account's lowest point starts from its value on today. Because the check below uses
 		// a strict <, a tie keeps the earlier day.
-		state.accountLowest = list.ToDictionary(a => a.Id, state.BalanceOnToday);
+		state.accountLowest = accounts.ToDictionary(a => a.Id, state.BalanceOnToday);
 		state.line = new CaptionLineSeries
 		{
 			Title = Resources.Header_Balance,
@@ -150,98 +150,98 @@ public partial class ReportsViewModel : ObservableObject
 		// The end date is inclusive. Since end is clamped to no earlier than today, the series
 		// always has at least one entry, which is what lets the last-element lookup and MinBy
 		// below run safely.
-		for (DateOnly current2 = state.today; current2 <= state.end; current2 = current2.AddDays(1))
+		for (DateOnly day = state.today; day <= state.end; day = day.AddDays(1))
 		{
-			HashSet<TransactionType> hashSet = new HashSet<TransactionType>();
-			if (occ.TryGetValue(current2, out var value))
+			HashSet<TransactionType> dayTypes = new HashSet<TransactionType>();
+			if (occurrencesByDay.TryGetValue(day, out var dayOccurrences))
 			{
-				foreach ((DataTransaction Tx, DateOnly Day) current3 in value)
+				foreach ((DataTransaction Tx, DateOnly Day) occurrence in dayOccurrences)
 				{
-					ApplyForecastTransaction(current3.Tx, state.balances, state.selectedIds);
-					hashSet.Add(current3.Tx.Type);
+					ApplyForecastTransaction(occurrence.Tx, state.balances, state.selectedIds);
+					dayTypes.Add(occurrence.Tx.Type);
 					// The combined balance is recomputed after each transaction, so every event
 					// shows the running total at that point and not just the end-of-day value.
-					double item = CombinedForecastBalance(list, state.balances, state.currency, current2, missing);
-					_allForecastEvents.Add(CreateForecastEvent(current3.Tx, current2, item, state.currency));
+					double runningBalance = CombinedForecastBalance(accounts, state.balances, state.currency, day, missing);
+					_allForecastEvents.Add(CreateForecastEvent(occurrence.Tx, day, runningBalance, state.currency));
 				}
 			}
-			foreach (DataAccount item2 in list)
+			foreach (DataAccount account in accounts)
 			{
-				if (state.balances[item2.Id] < state.accountLowest[item2.Id].Balance)
+				if (state.balances[account.Id] < state.accountLowest[account.Id].Balance)
 				{
-					state.accountLowest[item2.Id] = (state.balances[item2.Id], current2);
+					state.accountLowest[account.Id] = (state.balances[account.Id], day);
 				}
 			}
-			double num = CombinedForecastBalance(list, state.balances, state.currency, current2, missing);
-			series.Add((current2, num));
-			double num2 = DateTimeAxis.ToDouble(current2.ToDateTime(TimeOnly.MinValue));
-			state.line.Points.Add(new DataPoint(num2, num));
-			if (hashSet.Contains(TransactionType.Income))
+			double balance = CombinedForecastBalance(accounts, state.balances, state.currency, day, missing);
+			series.Add((day, balance));
+			double dayPosition = DateTimeAxis.ToDouble(day.ToDateTime(TimeOnly.MinValue));
+			state.line.Points.Add(new DataPoint(dayPosition, balance));
+			if (dayTypes.Contains(TransactionType.Income))
 			{
-				state.incomeMarkers.Points.Add(new ScatterPoint(num2, num));
+				state.incomeMarkers.Points.Add(new ScatterPoint(dayPosition, balance));
 			}
-			if (hashSet.Contains(TransactionType.Expense))
+			if (dayTypes.Contains(TransactionType.Expense))
 			{
-				state.expenseMarkers.Points.Add(new ScatterPoint(num2, num));
+				state.expenseMarkers.Points.Add(new ScatterPoint(dayPosition, balance));
 			}
-			if (hashSet.Contains(TransactionType.Transfer))
+			if (dayTypes.Contains(TransactionType.Transfer))
 			{
-				state.transferMarkers.Points.Add(new ScatterPoint(num2, num));
+				state.transferMarkers.Points.Add(new ScatterPoint(dayPosition, balance));
 			}
 		}
 		// The current combined balance uses the snapshot and today's rates. It is the baseline for
 		// the net change shown when the balance never goes negative.
-		double num3 = CombinedForecastBalance(list, current, state.currency, state.today, missing);
-		double value2 = series[series.Count - 1].Item2;
-		(DateOnly, double) tuple = series.MinBy(((DateOnly Day, double Balance) x) => x.Balance);
-		ForecastCurrentBalanceText = CurrencyFormat.Format(num3, state.currency);
-		ForecastProjectedBalanceText = CurrencyFormat.Format(value2, state.currency);
+		double currentBalance = CombinedForecastBalance(accounts, current, state.currency, state.today, missing);
+		double projectedBalance = series[series.Count - 1].Balance;
+		var lowest = series.MinBy(x => x.Balance);
+		ForecastCurrentBalanceText = CurrencyFormat.Format(currentBalance, state.currency);
+		ForecastProjectedBalanceText = CurrencyFormat.Format(projectedBalance, state.currency);
 		ForecastProjectedCaption = string.Format(Resources.Text_OnDate, state.end.ToString("d", CultureInfo.CurrentCulture));
-		ForecastLowestBalanceText = CurrencyFormat.Format(tuple.Item2, state.currency);
-		ForecastLowestBalanceDateText = tuple.Item1.ToString("d", CultureInfo.CurrentCulture);
+		ForecastLowestBalanceText = CurrencyFormat.Format(lowest.Balance, state.currency);
+		ForecastLowestBalanceDateText = lowest.Day.ToString("d", CultureInfo.CurrentCulture);
 		// Counts the days whose end-of-day combined balance is below zero. The shortfall value
 		// shows the overall minimum, and the caption shows the first negative day.
-		int num4 = series.Count(x => x.Balance < 0.0);
-		if (num4 > 0)
+		int negativeDays = series.Count(x => x.Balance < 0.0);
+		if (negativeDays > 0)
 		{
-			var tuple2 = series.First(((DateOnly Day, double Balance) x) => x.Balance < 0.0);
+			var firstNegative = series.First(x => x.Balance < 0.0);
 			ForecastRiskTitle = Resources.Title_Shortfall;
-			ForecastRiskValueText = CurrencyFormat.Format(tuple.Item2, state.currency);
-			ForecastRiskCaption = string.Format(Resources.Text_NegativeDays, tuple2.Day.ToString("d", CultureInfo.CurrentCulture), num4);
+			ForecastRiskValueText = CurrencyFormat.Format(lowest.Balance, state.currency);
+			ForecastRiskCaption = string.Format(Resources.Text_NegativeDays, firstNegative.Day.ToString("d", CultureInfo.CurrentCulture), negativeDays);
 			ForecastRiskBrush = AppColors.Expense;
-			ForecastAlerts.Add(new ForecastAlertEntry(Resources.Text_CombinedBalanceBelowZero, tuple2.Day.ToString("d", CultureInfo.CurrentCulture) + " · " + CurrencyFormat.Format(tuple2.Balance, state.currency), (Icon)314, AppColors.Expense));
+			ForecastAlerts.Add(new ForecastAlertEntry(Resources.Text_CombinedBalanceBelowZero, firstNegative.Day.ToString("d", CultureInfo.CurrentCulture) + " · " + CurrencyFormat.Format(firstNegative.Balance, state.currency), Icon.Warning, AppColors.Expense));
 		}
 		else
 		{
-			double num5 = value2 - num3;
+			double netChange = projectedBalance - currentBalance;
 			ForecastRiskTitle = Resources.Title_NetChange;
-			ForecastRiskValueText = CurrencyFormat.Format(num5, state.currency);
+			ForecastRiskValueText = CurrencyFormat.Format(netChange, state.currency);
 			ForecastRiskCaption = Resources.Text_OverForecastPeriod;
-			ForecastRiskBrush = ((!(num5 >= 0.0)) ? AppColors.Expense : AppColors.Income);
+			ForecastRiskBrush = netChange >= 0.0 ? AppColors.Income : AppColors.Expense;
 		}
 		// False sorts before true, so accounts that go negative come first, then the rest in
 		// ascending order of their lowest balance.
-		foreach (DataAccount item3 in list.OrderBy(state.HasNonNegativeLowest).ThenBy(state.LowestBalance))
+		foreach (DataAccount account in accounts.OrderBy(state.HasNonNegativeLowest).ThenBy(state.LowestBalance))
 		{
-			(double Balance, DateOnly Day) tuple3 = state.accountLowest[item3.Id];
+			var accountLowest = state.accountLowest[account.Id];
 			// An account is Low when its lowest point stays non-negative but falls under 10% of
 			// its current balance's magnitude. For example, current 1000 and lowest 80 gives Low,
 			// while lowest 120 gives Normal. With a current balance of 0 and a lowest of 0, the
 			// status is Normal.
-			string text = ((!(tuple3.Balance < 0.0)) ? ((!(tuple3.Balance < Math.Abs(current[item3.Id]) * 0.1)) ? Resources.Status_Normal : Resources.Status_Low) : Resources.Status_Negative);
-			Brush item = ((!(tuple3.Balance < 0.0)) ? ((text == Resources.Status_Low) ? AppColors.Secondary : AppColors.Income) : AppColors.Expense);
-			ForecastAccounts.Add(new ForecastAccountEntry(item3.Id, item3.Name + " · " + item3.CurrencyCode, CurrencyFormat.Format(current[item3.Id], item3.CurrencyCode), CurrencyFormat.Format(state.balances[item3.Id], item3.CurrencyCode), CurrencyFormat.Format(tuple3.Balance, item3.CurrencyCode), tuple3.Day.ToString("d", CultureInfo.CurrentCulture), text, item));
-			if (tuple3.Balance < 0.0)
+			string status = accountLowest.Balance < 0.0 ? Resources.Status_Negative : accountLowest.Balance < Math.Abs(current[account.Id]) * 0.1 ? Resources.Status_Low : Resources.Status_Normal;
+			Brush statusBrush = accountLowest.Balance < 0.0 ? AppColors.Expense : status == Resources.Status_Low ? AppColors.Secondary : AppColors.Income;
+			ForecastAccounts.Add(new ForecastAccountEntry(account.Id, account.Name + " · " + account.CurrencyCode, CurrencyFormat.Format(current[account.Id], account.CurrencyCode), CurrencyFormat.Format(state.balances[account.Id], account.CurrencyCode), CurrencyFormat.Format(accountLowest.Balance, account.CurrencyCode), accountLowest.Day.ToString("d", CultureInfo.CurrentCulture), status, statusBrush));
+			if (accountLowest.Balance < 0.0)
 			{
-				ForecastAlerts.Add(new ForecastAlertEntry(string.Format(Resources.Text_AccountFallsBelowZero, item3.Name), tuple3.Day.ToString("d", CultureInfo.CurrentCulture) + " · " + CurrencyFormat.Format(tuple3.Balance, item3.CurrencyCode), (Icon)314, AppColors.Expense));
+				ForecastAlerts.Add(new ForecastAlertEntry(string.Format(Resources.Text_AccountFallsBelowZero, account.Name), accountLowest.Day.ToString("d", CultureInfo.CurrentCulture) + " · " + CurrencyFormat.Format(accountLowest.Balance, account.CurrencyCode), Icon.Warning, AppColors.Expense));
 			}
 		}
-		ForecastAlerts.Add(new ForecastAlertEntry(Resources.Text_LowestCombinedBalance, tuple.Item1.ToString("d", CultureInfo.CurrentCulture) + " · " + CurrencyFormat.Format(tuple.Item2, state.currency), (Icon)1295, AppColors.Secondary));
+		ForecastAlerts.Add(new ForecastAlertEntry(Resources.Text_LowestCombinedBalance, lowest.Day.ToString("d", CultureInfo.CurrentCulture) + " · " + CurrencyFormat.Format(lowest.Balance, state.currency), Icon.ArrowCircleDown, AppColors.Secondary));
 		if (missing.Count > 0)
 		{
 			ForecastMessage = string.Format(Resources.Text_ForecastMissingRates, string.Join(", ", missing.Order()));
 			ForecastHasMessage = true;
-			ForecastAlerts.Add(new ForecastAlertEntry(Resources.Text_MissingExchangeRates, string.Join(", ", missing.Order()), (Icon)314, AppColors.Secondary));
+			ForecastAlerts.Add(new ForecastAlertEntry(Resources.Text_MissingExchangeRates, string.Join(", ", missing.Order()), Icon.Warning, AppColors.Secondary));
 		}
 		else if (expanded.Count == 0)
 		{
@@ -250,7 +250,7 @@ public partial class ReportsViewModel : ObservableObject
 		}
 		else
 		{
-			ForecastMessage = ((!ForecastIncludeOverdue) ? Resources.Text_ForecastNoteRates : Resources.Text_ForecastNoteOverdue);
+			ForecastMessage = ForecastIncludeOverdue ? Resources.Text_ForecastNoteOverdue : Resources.Text_ForecastNoteRates;
 			ForecastHasMessage = true;
 		}
 		PlotModel model = new PlotModel();
@@ -278,7 +278,7 @@ public partial class ReportsViewModel : ObservableObject
 		model.Axes.Add(new LinearAxis
 		{
 			Position = AxisPosition.Left,
-			ExtraGridlines = new double[1],
+			ExtraGridlines = [0.0],
 			ExtraGridlineColor = ChartTheme.Expense,
 			ExtraGridlineStyle = LineStyle.Solid
 		});
@@ -387,17 +387,17 @@ public partial class ReportsViewModel : ObservableObject
 	/// </summary>
 	private static double CombinedForecastBalance(IEnumerable<DataAccount> accounts, IReadOnlyDictionary<long, double> balances, string currency, DateOnly date, ISet<string> missingCurrencies)
 	{
-		double num = 0.0;
+		double total = 0.0;
 		foreach (DataAccount account in accounts)
 		{
-			double? num2 = ConvertCurrency(balances[account.Id], account.CurrencyCode, currency, date);
-			if (!num2.HasValue)
+			double? converted = ConvertCurrency(balances[account.Id], account.CurrencyCode, currency, date);
+			if (!converted.HasValue)
 			{
 				missingCurrencies.Add(account.CurrencyCode);
 				continue;
 			}
-			num += num2.Value;
+			total += converted.Value;
 		}
-		return num;
+		return total;
 	}
 }

@@ -166,14 +166,14 @@ public partial class ReportsViewModel : ObservableObject
                    (t.Type == TransactionType.Transfer && selectedIds.Contains(t.AccountToId));
         }
 
-        internal (DataTransaction, DateOnly) PairWithEffectiveDate(DataTransaction t)
+        internal (DataTransaction Tx, DateOnly Day) PairWithEffectiveDate(DataTransaction t)
         {
             // Overdue missed transactions are plotted on today, so they move the forecast from its
             // first point instead of before the chart starts.
             return (t, t.State == TransactionState.Missed && TransactionDate(t) < today ? today : TransactionDate(t));
         }
 
-        internal (double, DateOnly) BalanceOnToday(DataAccount a)
+        internal (double Balance, DateOnly Day) BalanceOnToday(DataAccount a)
         {
             // Assumes every selected account has an entry in the balances dictionary; a missing id
             // throws.
@@ -210,12 +210,12 @@ public partial class ReportsViewModel : ObservableObject
         {
             // Zero counts as non-negative, so an account that reaches exactly zero is not flagged
             // as going below it.
-            return accountLowest[a.Id].Item1 >= 0d;
+            return accountLowest[a.Id].Balance >= 0d;
         }
 
         internal double LowestBalance(DataAccount a)
         {
-            return accountLowest[a.Id].Item1;
+            return accountLowest[a.Id].Balance;
         }
     }
 }
