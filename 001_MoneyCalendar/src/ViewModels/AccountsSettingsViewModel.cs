@@ -69,7 +69,7 @@ public partial class AccountsSettingsViewModel : ObservableObject
     /// </summary>
     private void ValidateName()
     {
-        var currentId = IsAdding ? (long?)null : SelectedItem?.Id;
+        var currentId = IsAdding ? null : SelectedItem?.Id;
         var dup = Items.Any(a => a.Id != currentId && string.Equals(a.Name, FName.Trim(), StringComparison.OrdinalIgnoreCase));
         NameError = dup ? Properties.Resources.Text_AccountNameExists : "";
     }

@@ -152,8 +152,8 @@ namespace Money_Calendar.ViewModels
             get
             {
                 if (SplitItems.Count == 0) return SelectedCategoryId;
-                var cats = SplitItems.Select(i => i.CategoryId).Distinct().ToList();
-                return cats.Count == 1 ? cats[0] : -1;
+                var categoryIds = SplitItems.Select(i => i.CategoryId).Distinct().ToList();
+                return categoryIds.Count == 1 ? categoryIds[0] : -1;
             }
         }
 
@@ -356,9 +356,9 @@ namespace Money_Calendar.ViewModels
             var to   = Accounts.FirstOrDefault(a => a.Id == SelectedAccountToId);
             if (from == null || to == null) return;
 
-            var dateOnly = DateOnly.FromDateTime(DateTime.Now);
-            double fromRate = AmountsStore.Shared.Rate(from.CurrencyCode, dateOnly);
-            double toRate   = AmountsStore.Shared.Rate(to.CurrencyCode, dateOnly);
+            var today = DateOnly.FromDateTime(DateTime.Now);
+            double fromRate = AmountsStore.Shared.Rate(from.CurrencyCode, today);
+            double toRate   = AmountsStore.Shared.Rate(to.CurrencyCode, today);
 
             if (double.IsNaN(fromRate) || double.IsNaN(toRate) || toRate <= 0) return;
             // Example: a source rate of 1.0 and a target rate of 1.08 give 0.92593 units of the
@@ -384,8 +384,7 @@ namespace Money_Calendar.ViewModels
         private void RecalcRateFromAmounts()
         {
             if (TransferAmountFrom <= 0 || TransferAmountTo <= 0) return;
-            var r = TransferAmountTo / TransferAmountFrom;
-            ExchangeRateText = r.ToString("F5", System.Globalization.CultureInfo.InvariantCulture);
+            ExchangeRateText = (TransferAmountTo / TransferAmountFrom).ToString("F5", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // ── Commands ──────────────────────────────────────────────

@@ -202,7 +202,7 @@ public partial class CalendarViewModel : ObservableObject
         var month = _main.Month;
         var newUnix = CalendarHelper.UnixTimeDayStart(year, month, day);
         // The yyyymmdd integer form used for recurring dates; 2024, 3, 7 gives 20240307.
-        var newIso = year * 10000 + month * 100 + day;
+        var newDateKey = year * 10000 + month * 100 + day;
 
         if (copy)
         {
@@ -212,7 +212,7 @@ public partial class CalendarViewModel : ObservableObject
         }
         else if (payload.IsVirtual)
         {
-            RecurringRepository.UpdateOccurrenceDate(payload.RuleId, payload.OccurrenceDate, newIso);
+            RecurringRepository.UpdateOccurrenceDate(payload.RuleId, payload.OccurrenceDate, newDateKey);
         }
         else
         {

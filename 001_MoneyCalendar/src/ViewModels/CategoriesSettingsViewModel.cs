@@ -103,7 +103,7 @@ public partial class CategoriesSettingsViewModel : ObservableObject
     private void ValidateName()
     {
         // בודק ייחודיות של name+type+parent_id
-        var currentId = IsAdding ? (long?)null : SelectedItem?.Category.Id;
+        var currentId = IsAdding ? null : SelectedItem?.Category.Id;
         var candidate = BuildFullName(FParentId, FName);
         // An empty name is never a duplicate. Full paths are compared without case, within one
         // type, skipping the row being edited.

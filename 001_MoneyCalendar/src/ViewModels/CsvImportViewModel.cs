@@ -860,8 +860,8 @@ namespace Money_Calendar.ViewModels
 
                 if (row.Category.Length > 0)
                 {
-                    // 1 for income, 0 for everything else, including transfers.
-                    long categoryType = row.Type == TransactionType.Income ? 1 : 0;
+                    // Income categories for income, expense categories for everything else, including transfers.
+                    long categoryType = row.Type == TransactionType.Income ? (long)TransactionType.Income : (long)TransactionType.Expense;
 
                     // Matched by name only, ignoring category type and parent.
                     DataCategory? category = categories.FirstOrDefault(c =>

@@ -78,7 +78,7 @@ public partial class ExchangeRatesSettingsViewModel : ObservableObject
         get
         {
             var c = SelectedCurrency;
-            return c == null ? "" : string.Format(Resources.Header_RateToUsd, c.Code!);
+            return c == null ? "" : string.Format(Resources.Header_RateToUsd, c.Code);
         }
     }
 
@@ -87,7 +87,7 @@ public partial class ExchangeRatesSettingsViewModel : ObservableObject
         get
         {
             var c = SelectedCurrency;
-            return c == null ? "" : string.Format(Resources.Header_RateFromUsd, c.Code!);
+            return c == null ? "" : string.Format(Resources.Header_RateFromUsd, c.Code);
         }
     }
 
@@ -166,7 +166,7 @@ public partial class ExchangeRatesSettingsViewModel : ObservableObject
         DownloadStatus = "";
         try
         {
-            var written = await ExchangeRateNetworkService.DownloadRatesAsync(currency.Code!, DownloadFrom, DownloadTo);
+            var written = await ExchangeRateNetworkService.DownloadRatesAsync(currency.Code, DownloadFrom, DownloadTo);
             // The service writes the rates itself; Rates only shows them after reloading from the
             // repository.
             ReloadRates();

@@ -25,10 +25,10 @@ public sealed record ExpenseTransactionEntry(
     string ReportAmountText)
 {
     /// <summary>Gets the icon that identifies the committed or virtual transaction.</summary>
-    public Icon StatusIcon => TransactionStatusInfo.Of(this.Transaction).Item1;
+    public Icon StatusIcon => TransactionStatusInfo.Of(this.Transaction).icon;
 
     /// <summary>Gets the brush that identifies the committed or virtual transaction.</summary>
-    public Brush StatusBrush => TransactionStatusInfo.Of(this.Transaction).Item2;
+    public Brush StatusBrush => TransactionStatusInfo.Of(this.Transaction).brush;
 
     /// <summary>Gets the row status tool-tip.</summary>
     public string StatusToolTip => this.Transaction.IsVirtual

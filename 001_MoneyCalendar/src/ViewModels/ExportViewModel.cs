@@ -22,7 +22,7 @@ public partial class ExportViewModel : ObservableObject
         new(ExportFormat.Qfx, Properties.Resources.Option_QFX),
     ];
 
-    private static readonly CultureInfo Iso = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     public ExportViewModel()
     {
@@ -97,7 +97,7 @@ public partial class ExportViewModel : ObservableObject
         string name = string.Concat(account.Name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
 
         StatusText = "";
-        ExportReady?.Invoke($"{name} {from.ToString("yyyy-MM-dd", Iso)} {to.ToString("yyyy-MM-dd", Iso)}.{extension}", content);
+        ExportReady?.Invoke($"{name} {from.ToString("yyyy-MM-dd", Invariant)} {to.ToString("yyyy-MM-dd", Invariant)}.{extension}", content);
     }
 
     /// <summary>
@@ -121,7 +121,7 @@ public partial class ExportViewModel : ObservableObject
             string category = categoryIds.Count == 1 ? categories.GetValueOrDefault(categoryIds[0], "") : "";
             sb.AppendLine(CsvService.WriteRow(
             [
-                LocalDate(t.DateTimeUnix).ToString("yyyy-MM-dd", Iso),
+                LocalDate(t.DateTimeUnix).ToString("yyyy-MM-dd", Invariant),
                 t.Type switch { TransactionType.Income => "income", TransactionType.Transfer => "transfer", _ => "expense" },
                 t.Title,
                 Number(t.Type == TransactionType.Income ? t.Amount : -t.Amount),
@@ -156,11 +156,11 @@ public partial class ExportViewModel : ObservableObject
         sb.Append("OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\nSECURITY:NONE\nENCODING:UTF-8\nCHARSET:NONE\n")
           .Append("COMPRESSION:NONE\nOLDFILEUID:NONE\nNEWFILEUID:NONE\n\n<OFX>\n")
           .Append("<SIGNONMSGSRSV1><SONRS><STATUS><CODE>0</CODE><SEVERITY>INFO</SEVERITY></STATUS>")
-          .Append($"<DTSERVER>{DateTime.Now.ToString("yyyyMMddHHmmss", Iso)}</DTSERVER><LANGUAGE>ENG</LANGUAGE></SONRS></SIGNONMSGSRSV1>\n")
+          .Append($"<DTSERVER>{DateTime.Now.ToString("yyyyMMddHHmmss", Invariant)}</DTSERVER><LANGUAGE>ENG</LANGUAGE></SONRS></SIGNONMSGSRSV1>\n")
           .Append("<BANKMSGSRSV1><STMTTRNRS><TRNUID>0</TRNUID><STATUS><CODE>0</CODE><SEVERITY>INFO</SEVERITY></STATUS>\n")
           .Append($"<STMTRS><CURDEF>{Escape(account.CurrencyCode)}</CURDEF>\n")
           .Append($"<BANKACCTFROM><BANKID>0</BANKID><ACCTID>{account.Id}</ACCTID><ACCTTYPE>{accountType}</ACCTTYPE></BANKACCTFROM>\n")
-          .Append($"<BANKTRANLIST><DTSTART>{from.ToString("yyyyMMdd", Iso)}</DTSTART><DTEND>{to.ToString("yyyyMMdd", Iso)}</DTEND>\n");
+          .Append($"<BANKTRANLIST><DTSTART>{from.ToString("yyyyMMdd", Invariant)}</DTSTART><DTEND>{to.ToString("yyyyMMdd", Invariant)}</DTEND>\n");
 
         foreach (DataTransaction t in transactions.Where(t => t.State == TransactionState.Done))
         {
@@ -170,7 +170,7 @@ public partial class ExportViewModel : ObservableObject
                 continue;
             double amount = incoming ? t.AmountTo : t.Type == TransactionType.Income ? t.Amount : -t.Amount;
             string trnType = t.Type == TransactionType.Transfer ? "XFER" : amount > 0 ? "CREDIT" : "DEBIT";
-            sb.Append($"<STMTTRN><TRNTYPE>{trnType}</TRNTYPE><DTPOSTED>{LocalDate(t.DateTimeUnix).ToString("yyyyMMdd", Iso)}</DTPOSTED>")
+            sb.Append($"<STMTTRN><TRNTYPE>{trnType}</TRNTYPE><DTPOSTED>{LocalDate(t.DateTimeUnix).ToString("yyyyMMdd", Invariant)}</DTPOSTED>")
               .Append($"<TRNAMT>{Number(amount)}</TRNAMT><FITID>{t.Id}</FITID><NAME>{Escape(t.Title)}</NAME>");
             if (t.Comments.Length > 0)
                 sb.Append($"<MEMO>{Escape(t.Comments)}</MEMO>");
@@ -178,7 +178,7 @@ public partial class ExportViewModel : ObservableObject
         }
 
         sb.Append("</BANKTRANLIST>\n")
-          .Append($"<LEDGERBAL><BALAMT>{Number(balance)}</BALAMT><DTASOF>{to.ToString("yyyyMMdd", Iso)}</DTASOF></LEDGERBAL>\n")
+          .Append($"<LEDGERBAL><BALAMT>{Number(balance)}</BALAMT><DTASOF>{to.ToString("yyyyMMdd", Invariant)}</DTASOF></LEDGERBAL>\n")
           .Append("</STMTRS></STMTTRNRS></BANKMSGSRSV1>\n</OFX>\n");
         return sb.ToString();
     }
@@ -190,7 +190,7 @@ public partial class ExportViewModel : ObservableObject
         .Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")
         .Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
 
-    private static string Number(double value) => value.ToString("0.00########", Iso);
+    private static string Number(double value) => value.ToString("0.00########", Invariant);
 
     /// <summary>Transactions are stored at local midnight in Unix seconds.</summary>
     private static DateTime LocalDate(long unixSeconds) =>

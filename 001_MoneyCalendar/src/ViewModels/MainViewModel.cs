@@ -249,7 +249,7 @@ public partial class MainViewModel : ObservableObject
         var noneChecked = selected is not null && selected.Count == 0;
 
         // The "All accounts" row has no account id; its toggle passes null.
-        AccountRows.Add(new AccountRowViewModel(null!, ToggleAccount)
+        AccountRows.Add(new AccountRowViewModel(null, ToggleAccount)
         {
             Name = Resources.Text_AllAccounts,
             CurrencyCode = TotalInBaseCurrency is null ? "" : DataSettings.Shared.BaseCurrencyCode,

@@ -42,8 +42,7 @@ namespace Money_Calendar.ViewModels
         {
             Items.Clear();
 
-            var list = PayeeRepository.LoadPayees();
-            foreach (var p in list)
+            foreach (var p in PayeeRepository.LoadPayees())
                 Items.Add(p);
         }
 

@@ -20,7 +20,7 @@ public partial class RecurringRulesViewModel : ObservableObject
         new(RecurrenceFrequency.Monthly, Prop.Option_Monthly),
         new(RecurrenceFrequency.Yearly,  Prop.Option_Yearly),
     ];
-    private static readonly System.Globalization.CultureInfo Iso = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly System.Globalization.CultureInfo Invariant = System.Globalization.CultureInfo.InvariantCulture;
 
     private readonly MainViewModel _main;
     private bool _reloading;
@@ -193,8 +193,8 @@ public partial class RecurringRulesViewModel : ObservableObject
         // match gives 0.
         FPayeeId = Payees.FirstOrDefault(p => p.Name == value.Payee)?.Id ?? 0;
         // A value of 12.5 shows as "12.50". Zero or negative amounts show as an empty field.
-        FAmount = value.Amount > 0 ? value.Amount.ToString("F2", Iso) : "";
-        FAmountTo = value.AmountTo > 0 ? value.AmountTo.ToString("F2", Iso) : "";
+        FAmount = value.Amount > 0 ? value.Amount.ToString("F2", Invariant) : "";
+        FAmountTo = value.AmountTo > 0 ? value.AmountTo.ToString("F2", Invariant) : "";
         FFrequency = value.Frequency;
         FInterval = value.Interval;
         // An unparsable date falls back to today. FHasEndDate alone decides whether an end date is
@@ -218,7 +218,7 @@ public partial class RecurringRulesViewModel : ObservableObject
     /// keeps CanSave false.
     /// </summary>
     private static double ParseAmount(string text) =>
-        double.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Any, Iso, out var v) ? v : 0;
+        double.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Any, Invariant, out var v) ? v : 0;
 
     [RelayCommand(CanExecute = nameof(CanSave))]
     private void Save()

@@ -80,25 +80,25 @@ public partial class TagsSettingsViewModel : ObservableObject
         // tag" title flash.
         IsAdding = false;
       }
-      else if (SelectedItem is { } p)
+      else if (SelectedItem is { } tag)
       {
         // Id is captured before the reload, because the old instance is no longer in Items
         // afterwards.
-        long pid = p.Id;
-        p.Name = FName.Trim();
-        p.Color = FColor;
-        TagRepository.Update(p);
+        long tagId = tag.Id;
+        tag.Name = FName.Trim();
+        tag.Color = FColor;
+        TagRepository.Update(tag);
         LoadData();
-        SelectedItem = Items.FirstOrDefault(x => x.Id == pid);
+        SelectedItem = Items.FirstOrDefault(x => x.Id == tagId);
       }
     }
 
     [RelayCommand(CanExecute = nameof(CanDelete))]
     private void Delete()
     {
-      if (SelectedItem is not { } selectedItem) return;
+      if (SelectedItem is not { } tag) return;
 
-      TagRepository.Delete(selectedItem.Id);
+      TagRepository.Delete(tag.Id);
       // Cleared before reload so the form is emptied and Delete is disabled even if reload fails.
       SelectedItem = null;
       LoadData();
