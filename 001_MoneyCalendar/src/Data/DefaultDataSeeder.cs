@@ -1,5 +1,6 @@
 using System.Globalization;
 using Money_Calendar.Data;
+using Money_Calendar.Models;
 
 namespace Money_Calendar.Data;
 
@@ -119,8 +120,8 @@ public static class DefaultDataSeeder
         // Build the two starter rows directly.
         (string Name, string Icon, long AccountType)[] accounts =
         {
-            ("Cash",      "banknote",      0L),
-            ("Bank Card", "creditcard",    1L),
+            ("Cash",      "banknote",      (long)AccountType.Cash),
+            ("Bank Card", "creditcard",    (long)AccountType.DebitCard),
         };
         // account_type 0 is the cash account and 1 is the bank card account.
         foreach (var (name, icon, accountType) in accounts)

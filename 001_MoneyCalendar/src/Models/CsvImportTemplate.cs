@@ -21,17 +21,17 @@ namespace Money_Calendar.Models
         public string Delimiter { get; set; } = "Auto";
 
         /// <summary>
-        /// Encoding — <c>Auto</c> or a <see cref="CsvEncoding"/> token.
+        /// Encoding — <c>Auto</c> or a <see cref="ViewModels.CsvImportViewModel.EncodingOptions"/> token.
         /// </summary>
         public string Encoding { get; set; } = "Auto";
 
         /// <summary>
-        /// Date format — <c>Auto</c> or a .NET date format (<see cref="CsvDate"/>).
+        /// Date format — <c>Auto</c> or a .NET date format (<see cref="Services.CsvService.SupportedDateFormats"/>).
         /// </summary>
         public string DateFormat { get; set; } = "Auto";
 
         /// <summary>
-        /// Decimal separator — <c>Auto</c> or a <see cref="CsvDecimalSeparator"/> token.
+        /// Decimal separator — <c>Auto</c> or a <see cref="ViewModels.CsvImportViewModel.DecimalSeparatorOptions"/> token.
         /// </summary>
         public string DecimalSeparator { get; set; } = "Auto";
 

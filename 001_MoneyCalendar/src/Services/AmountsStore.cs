@@ -50,14 +50,13 @@ public sealed class AmountsStore
         _rates.Clear();
         DateTime now = DateTime.Now;
         DateOnly today = DateOnly.FromDateTime(now);
-        (int, int)? earliest = TransactionRepository.EarliestTransactionYearMonth();
+        var earliest = TransactionRepository.EarliestTransactionYearMonth();
         _start = earliest.HasValue
-            ? new DateOnly(earliest.Value.Item1, earliest.Value.Item2, 1)
+            ? new DateOnly(earliest.Value.Year, earliest.Value.Month, 1)
             : new DateOnly(now.Year, now.Month, 1);
 
         long? latest = TransactionRepository.LatestTransactionDate();
-        DateOnly latestDay = latest.HasValue ? LocalDayOf(latest.Value) : today;
-        DateOnly end = latestDay;
+        DateOnly end = latest.HasValue ? LocalDayOf(latest.Value) : today;
         if (end < today)
         {
             end = today;

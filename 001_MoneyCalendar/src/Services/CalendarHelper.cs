@@ -68,8 +68,7 @@ public static class CalendarHelper
         if (!TryParseIsoDate(startDate, out var start)) return dates;
 
         // The yearsAhead cap always applies; an end date only shortens it, never extends it.
-        var cap = start.AddYears(yearsAhead);
-        var limit = cap;
+        var limit = start.AddYears(yearsAhead);
         if (!string.IsNullOrEmpty(endDate) && TryParseIsoDate(endDate, out var end) && end < limit)
             limit = end;
 

@@ -349,26 +349,26 @@ public static class CsvService
         var clean = new StringBuilder();
         foreach (char c in raw)
             if (char.IsDigit(c) || c == '.' || c == ',') clean.Append(c);
-        string num = clean.ToString();
-        if (num.Length == 0) return false;
+        string numberText = clean.ToString();
+        if (numberText.Length == 0) return false;
 
         // Decimal mark: what's selected in template, otherwise the rightmost one (heuristic).
-        string dec = decimalSeparator;
-        if (string.IsNullOrEmpty(dec) || dec == "Auto")
+        string decimalMark = decimalSeparator;
+        if (string.IsNullOrEmpty(decimalMark) || decimalMark == "Auto")
         {
-            int dot = num.LastIndexOf('.');
-            int comma = num.LastIndexOf(',');
+            int dot = numberText.LastIndexOf('.');
+            int comma = numberText.LastIndexOf(',');
             // With no comma, dot wins: "1,234" has comma at 1 and dot at -1, so it is read as
             // 1.234, not 1234.
-            dec = comma > dot ? "," : ".";
+            decimalMark = comma > dot ? "," : ".";
         }
-        char other = dec == "," ? '.' : ',';
-        // Example with dec ",": "1.234,56" → "1234,56" → "1234.56".
-        num = num.Replace(other.ToString(), "");
-        num = num.Replace(dec, ".");
+        char thousandsMark = decimalMark == "," ? '.' : ',';
+        // Example with the decimal mark ",": "1.234,56" → "1234,56" → "1234.56".
+        numberText = numberText.Replace(thousandsMark.ToString(), "");
+        numberText = numberText.Replace(decimalMark, ".");
 
         // Several remaining decimal marks (e.g. "1.2.3") fail the parse and return false.
-        if (!double.TryParse(num, NumberStyles.Float, CultureInfo.InvariantCulture, out amount))
+        if (!double.TryParse(numberText, NumberStyles.Float, CultureInfo.InvariantCulture, out amount))
             return false;
         if (negative) amount = -amount;
         return true;
