@@ -54,7 +54,7 @@ namespace Money_Calendar.Views
             // Сбор данных обратной связи
             ActivationResponse Identity = LicenseManager.Instance().License;
             // Only the title is required; the description and e-mail may be empty after trimming.
-            FeedbackReport Report = new FeedbackReport
+            FeedbackReport report = new FeedbackReport
             {
                 FeedbackTitle = TitleText.Text.Trim(),
                 FeedbackDescription = DescriptionText.Text.Trim(),
@@ -73,8 +73,8 @@ namespace Money_Calendar.Views
             SendButton.Content = Properties.Resources.Button_Sending;
             try
             {
-                bool Ok = await FeedbackService.SendAsync(Report);
-                if (Ok)
+                bool sent = await FeedbackService.SendAsync(report);
+                if (sent)
                 {
                     MessageBox.Show(this, Properties.Resources.Text_FeedbackThanks, Properties.Resources.AppName, MessageBoxButton.OK, MessageBoxImage.Information);
                     Close();

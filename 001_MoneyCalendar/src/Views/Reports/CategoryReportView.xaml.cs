@@ -31,7 +31,7 @@ public partial class CategoryReportView : UserControl
         if (TransactionsList.SelectedItem is ExpenseTransactionEntry entry
             && entry.Transaction is { IsVirtual: false } transaction)
         {
-            OpenTransaction(entry.Transaction);
+            OpenTransaction(transaction);
         }
     }
 

@@ -15,8 +15,8 @@ public partial class ExportView : UserControl
         // view model arrives and handles the save dialog and the file write itself.
         DataContextChanged += (_, e) =>
         {
-            if (e.NewValue is ExportViewModel svm)
-                svm.ExportReady += (fileName, content) =>
+            if (e.NewValue is ExportViewModel viewModel)
+                viewModel.ExportReady += (fileName, content) =>
                 {
                     SaveFileDialog dialog = new()
                     {
