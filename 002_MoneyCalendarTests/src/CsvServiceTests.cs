@@ -55,7 +55,7 @@ public sealed class CsvServiceTests
     }
 
     [Fact]
-    public void WrittenRowReadsBackField()
+    public void WrittenRowReadsBackItsFields()
     {
         var line = CsvService.WriteRow(["a,b", "say \"hi\"", "plain"]);
 

@@ -68,7 +68,7 @@ public sealed class TransactionsListViewModelTests : IDisposable
     [Fact]
     public void MarksDoneAndUndoneAndDeletesOnlyStoredTransactions()
     {
-        var past = Add("Internet", 1, TransactionState.Missed);
+        var internetId = Add("Internet", 1, TransactionState.Missed);
         var rule = new DataRecurringRule
         {
             Title = "Rent", AccountId = _account.Id, Amount = 500,
@@ -79,17 +79,17 @@ public sealed class TransactionsListViewModelTests : IDisposable
         var vm = new TransactionsListViewModel(_main);
 
         vm.ToggleCompletedCommand.Execute(vm.Rows.Single(r => r.Title == "Internet"));
-        Assert.Equal(TransactionState.Done, TransactionRepository.LoadTransactionById(past)!.State);
+        Assert.Equal(TransactionState.Done, TransactionRepository.LoadTransactionById(internetId)!.State);
         Assert.True(vm.Rows.Single(r => r.Title == "Internet").IsCompleted);
 
         vm.ToggleCompletedCommand.Execute(vm.Rows.Single(r => r.Title == "Internet"));
         var expected = DateTime.Today.Day > 1 ? TransactionState.Missed : TransactionState.Planned;
-        Assert.Equal(expected, TransactionRepository.LoadTransactionById(past)!.State);
+        Assert.Equal(expected, TransactionRepository.LoadTransactionById(internetId)!.State);
 
         var skipped = vm.DeleteTransactions([.. vm.Rows]);
 
         Assert.True(skipped);
-        Assert.Null(TransactionRepository.LoadTransactionById(past));
+        Assert.Null(TransactionRepository.LoadTransactionById(internetId));
         Assert.Equal(["Rent"], vm.Rows.Select(r => r.Title));
     }
 }
