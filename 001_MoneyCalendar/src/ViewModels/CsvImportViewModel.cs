@@ -860,7 +860,8 @@ namespace Money_Calendar.ViewModels
 
                 if (row.Category.Length > 0)
                 {
-                    // Income categories for income, expense categories for everything else, including transfers.
+                    // Income categories for income, expense categories for everything else,
+                    // including transfers.
                     long categoryType = row.Type == TransactionType.Income ? (long)TransactionType.Income : (long)TransactionType.Expense;
 
                     // Matched by name only, ignoring category type and parent.
